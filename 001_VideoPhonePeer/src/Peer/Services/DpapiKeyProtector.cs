@@ -1,0 +1,11 @@
+using System.Security.Cryptography;
+using VideoPhonePeer.Core;
+
+namespace VideoPhonePeer.Services;
+
+// Private material sealed with DPAPI, current-user scope.
+public sealed class DpapiKeyProtector : IKeyProtector
+{
+    public byte[] Protect(byte[] secret) => ProtectedData.Protect(secret, null, DataProtectionScope.CurrentUser);
+    public byte[] Unprotect(byte[] sealedBytes) => ProtectedData.Unprotect(sealedBytes, null, DataProtectionScope.CurrentUser);
+}

@@ -1,0 +1,288 @@
+using System;
+using System.Linq;
+using System.Windows;
+using VideoPhonePeer.Models;
+using VideoPhonePeer.Services;
+
+namespace VideoPhonePeer.Views;
+
+/// <summary>
+/// Settings for the name the others see, ringing and call sound, the camera, how this
+/// machine is reached over the network, and how the app starts and looks.
+/// Each tab on the left shows one panel of settings.
+/// </summary>
+public partial class SettingsWindow : Window
+{
+    private bool _ready;
+
+    public SettingsWindow()
+    {
+        InitializeComponent();
+        Reload();
+        _ready = true;
+    }
+
+    /// <summary>
+    /// Shows the panel that belongs to the checked tab. The first tab is checked while the
+    /// layout is still loading, before the panels exist.
+    /// </summary>
+    private void OnTabChecked(object sender, RoutedEventArgs e)
+    {
+        if (AppPanel is null) return;
+        YouPanel.Visibility = Visible(YouTab);
+        SoundPanel.Visibility = Visible(SoundTab);
+        CameraPanel.Visibility = Visible(CameraTab);
+        NetworkPanel.Visibility = Visible(NetworkTab);
+        AppPanel.Visibility = Visible(AppTab);
+        Scroller.ScrollToTop();
+    }
+
+    private static Visibility Visible(System.Windows.Controls.Primitives.ToggleButton tab)
+        => tab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+
+    private void Reload()
+    {
+        NameBox.Text = App.Settings.DisplayName;
+        FingerprintText.Text = App.Identity.Fingerprint;
+
+        var themes = new[]
+        {
+            new ThemeChoice(Theme.Mode.System, "Follow Windows"),
+            new ThemeChoice(Theme.Mode.Light,  "Light"),
+            new ThemeChoice(Theme.Mode.Dark,   "Dark"),
+        };
+        ThemeBox.ItemsSource = themes;
+        ThemeBox.SelectedItem = themes.First(t => t.Mode == App.Settings.Theme);
+        StartWithWindowsBox.IsChecked = App.Settings.StartWithWindows;
+        CloseToTrayBox.IsChecked = App.Settings.CloseToTray;
+        CheckForUpdatesBox.IsChecked = App.Settings.CheckForUpdates;
+
+        RingBox.IsChecked = App.Settings.RingAudibly;
+        var tones = new[]
+        {
+            new ToneChoice(RingTone.Bell,     "Bell (old telephone)"),
+            new ToneChoice(RingTone.DeepBell, "Bell, deep"),
+            new ToneChoice(RingTone.Doorbell, "Doorbell"),
+            new ToneChoice(RingTone.MusicBox, "Music box"),
+            new ToneChoice(RingTone.Pluck,    "Plucked strings"),
+            new ToneChoice(RingTone.Chime,    "Chime"),
+        };
+        RingToneBox.ItemsSource = tones;
+        RingToneBox.SelectedItem = tones.First(x => x.Tone == App.Settings.RingTone);
+
+        RingVolumeSlider.Value = App.Settings.RingVolume;
+        ShowRingVolume();
+        CallVolumeSlider.Value = App.Settings.CallVolume;
+        ShowCallVolume();
+
+        ForwardBox.IsChecked = App.Settings.ReachableFromInternet;
+        RendezvousUrlBox.Text = App.Settings.RendezvousUrl;
+        int port = App.Settings.CallPort;
+        var addresses = PeerService.LocalAddresses().Select(a => $"{a}:{port}").ToList();
+        AddressText.Text = addresses.Count > 0
+            ? string.Join("\n", addresses)
+            : "This machine has no network address right now.";
+
+        FillCameras();
+    }
+
+    private void FillCameras()
+    {
+        try
+        {
+            var cameras = CameraCapture.Devices().ToList();
+            CameraBox.ItemsSource = cameras.Select(c => c.Name).ToList();
+            int index = cameras.FindIndex(c => c.Link == App.Settings.CameraLink);
+            CameraBox.SelectedIndex = index >= 0 ? index : (cameras.Count > 0 ? 0 : -1);
+            CameraBox.Tag = cameras;
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("Could not list the cameras: " + ex.Message);
+        }
+    }
+
+    private void OnRefreshCameras(object sender, RoutedEventArgs e) => FillCameras();
+
+    private async void OnConnect(object sender, RoutedEventArgs e)
+    {
+        string address = AddressBox.Text.Trim();
+        if (address.Length == 0) return;
+        ConnectButton.IsEnabled = false;
+        ConnectResult.Text = "Trying...";
+        ConnectResult.Text = await App.Peers.AddManualPeerAsync(address);
+        ConnectButton.IsEnabled = true;
+    }
+
+    private void OnThemeChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (!_ready || ThemeBox.SelectedItem is not ThemeChoice choice) return;
+        App.Settings.Theme = choice.Mode;
+        App.SettingsStore.Save();
+        Theme.ApplyMode(choice.Mode);
+    }
+
+    private void OnRingVolume(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (!_ready) return;
+        App.Ringer.Volume = e.NewValue;
+        ShowRingVolume();
+        App.Settings.RingVolume = App.Ringer.Volume;
+        App.SettingsStore.Save();
+    }
+
+    private void ShowRingVolume() => RingVolumeText.Text =
+        $"{App.Settings.RingVolume * 100:0}%";
+
+    private void OnRingToneChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (!_ready || RingToneBox.SelectedItem is not ToneChoice choice) return;
+        App.Ringer.Tone = choice.Tone;
+        App.Settings.RingTone = choice.Tone;
+        App.SettingsStore.Save();
+    }
+
+    private void OnCallVolume(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (!_ready) return;
+        App.Calls.Volume = e.NewValue;
+        App.Settings.CallVolume = App.Calls.Volume;
+        App.SettingsStore.Save();
+        ShowCallVolume();
+    }
+
+    private void ShowCallVolume() => CallVolumeText.Text =
+        $"{App.Settings.CallVolume * 100:0}%";
+
+    private void OnTestRing(object sender, RoutedEventArgs e)
+    {
+        // This window can be open while a call is already ringing, so a test must never
+        // switch that ringing off by accident.
+        if (App.Calls.State == CallState.Incoming)
+        {
+            ResultText.Text = "Somebody is calling you right now.";
+            return;
+        }
+        if (App.Ringer.IsRinging)
+        {
+            App.Ringer.Stop();
+            TestRingButton.Content = "Test";
+            return;
+        }
+        App.Ringer.Start();
+        if (App.Ringer.IsRinging)
+        {
+            TestRingButton.Content = "Stop";
+            ResultText.Text = "";
+        }
+        else
+        {
+            // The speaker would not open, so there is nothing to hear.
+            ResultText.Text = "No speaker would open, so nothing will ring on this machine.";
+        }
+    }
+
+    private void OnRingToggled(object sender, RoutedEventArgs e)
+    {
+        // Switching ringing off also stops a test ring that is still playing.
+        if (RingBox.IsChecked != true && App.Ringer.IsRinging)
+        {
+            App.Ringer.Stop();
+            TestRingButton.Content = "Test";
+        }
+    }
+
+    private void OnApply(object sender, RoutedEventArgs e)
+    {
+        // Remembered, because a change of name is what the others see and has to be
+        // announced to them once saved.
+        string oldName = App.Settings.DisplayName;
+        string newName = NameBox.Text.Trim();
+        if (newName.Length == 0)
+        {
+            ResultText.Text = "Your name cannot be empty - it is what the others see when you call.";
+            return;
+        }
+        App.Settings.DisplayName = newName;
+
+        App.Settings.CloseToTray = CloseToTrayBox.IsChecked == true;
+        bool previousUpdates = App.Settings.CheckForUpdates;
+        App.Settings.CheckForUpdates = CheckForUpdatesBox.IsChecked == true;
+        App.Settings.RingAudibly = RingBox.IsChecked == true;
+        bool previousReach = App.Settings.ReachableFromInternet;
+        App.Settings.ReachableFromInternet = ForwardBox.IsChecked == true;
+        string url = RendezvousUrlBox.Text.Trim();
+        bool valid = Uri.TryCreate(url, UriKind.Absolute, out var parsed)
+                     && (parsed.Scheme == "http" || parsed.Scheme == "https");
+        if (url.Length > 0 && !valid)
+        {
+            ResultText.Text = "That does not look like a web address - it should start with https://";
+            return;
+        }
+        string previousUrl = App.Settings.RendezvousUrl;
+        App.Settings.RendezvousUrl = url;
+
+        bool wantAutostart = StartWithWindowsBox.IsChecked == true;
+        if (wantAutostart != App.Settings.StartWithWindows)
+        {
+            App.Settings.StartWithWindows = wantAutostart;
+            Autostart.Apply(wantAutostart);
+        }
+
+        if (CameraBox.Tag is System.Collections.Generic.List<CameraDevice> cameras &&
+            CameraBox.SelectedIndex >= 0 && CameraBox.SelectedIndex < cameras.Count)
+        {
+            App.Settings.CameraLink = cameras[CameraBox.SelectedIndex].Link;
+        }
+
+        App.SettingsStore.Save();
+
+        // If update checking was switched on or off, the updater is told straight away.
+        if (previousUpdates != App.Settings.CheckForUpdates)
+        {
+            _ = App.Updates.SettingChangedAsync();
+        }
+
+        // A new name means a fresh card going round, so that people who already have this one
+        // saved are told what to call it instead of being left with the old one.
+        if (!string.Equals(oldName, newName, StringComparison.Ordinal))
+        {
+            App.Groups.PublishCards(App.Sealing.PublicKeyText);
+            foreach (var group in System.Linq.Enumerable.ToList(App.Groups.Groups))
+                App.Peers.AnnounceToGroup(group);
+        }
+
+        // A change in reachability or in the rendezvous address restarts sharing and
+        // places this machine again.
+        if (previousReach != App.Settings.ReachableFromInternet ||
+            previousUrl != App.Settings.RendezvousUrl)
+        {
+            App.Peers.Restart();
+            _ = App.Finder.PlaceAsync();
+            ResultText.Text = "Saved, and sharing restarted.";
+        }
+        else
+        {
+            ResultText.Text = "Saved.";
+        }
+    }
+
+    private void OnClose(object sender, RoutedEventArgs e) => Close();
+
+    protected override void OnClosed(EventArgs e)
+    {
+        // A test ring only plays while this window is open; a real incoming ring is left alone.
+        if (App.Calls.State != CallState.Incoming) App.Ringer.Stop();
+        base.OnClosed(e);
+    }
+
+    private sealed record ThemeChoice(Theme.Mode Mode, string Name)
+    {
+        public override string ToString() => Name;
+    }
+
+    private sealed record ToneChoice(RingTone Tone, string Name)
+    {
+        public override string ToString() => Name;
+    }
+}

@@ -1,0 +1,208 @@
+using System.Windows;
+using VideoPhonePeer.Models;
+using VideoPhonePeer.Services;
+
+namespace VideoPhonePeer.Views;
+
+/// <summary>
+/// The first window a new user sees. One bare choice: start a group, or
+/// join one. Everything it writes goes to the same settings and group list
+/// the rest of the app reads.
+/// </summary>
+public partial class WelcomeWindow : Window
+{
+    public WelcomeWindow()
+    {
+        InitializeComponent();
+
+        NameBox.Text = App.Settings.DisplayName;
+        NameCard.Visibility = App.Settings.SetUp ? Visibility.Collapsed : Visibility.Visible;
+
+        // With the name already on record there is one less thing to do, so the
+        // window is a little shorter than it is on the very first run.
+        if (NameCard.Visibility == Visibility.Collapsed)
+        {
+            Height = 600;
+        }
+
+        GroupNameBox.Text = App.Settings.DisplayName.Length > 0
+            ? App.Settings.DisplayName + "'s family"
+            : "";
+        JoinAddressBox.Text = "";
+
+        FillWho();
+        App.Peers.Peers.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(FillWho);
+    }
+
+    private void FillWho()
+    {
+        var picked = WhoBox.SelectedItem as string;
+
+        WhoBox.ItemsSource = App.Peers.Peers
+            .Select(p => $"{p.Name} ({p.Host}:{p.Port})")
+            .ToList();
+
+        if (picked != null)
+        {
+            WhoBox.SelectedItem = picked;
+        }
+        else if (WhoBox.Items.Count > 0)
+        {
+            WhoBox.SelectedIndex = 0;
+        }
+    }
+
+    private bool KeepName()
+    {
+        // The name was given last time, so there is nothing to ask.
+        if (NameCard.Visibility != Visibility.Visible)
+        {
+            App.Settings.SetUp = true;
+            App.SettingsStore.Save();
+            return true;
+        }
+
+        var name = NameBox.Text.Trim();
+        if (name.Length == 0)
+        {
+            Say("Put your name in first, so the others know who is calling.");
+            NameBox.Focus();
+            return false;
+        }
+
+        App.Settings.DisplayName = name;
+        App.Settings.SetUp = true;
+        App.SettingsStore.Save();
+        return true;
+    }
+
+    private void OnStart(object sender, RoutedEventArgs e)
+    {
+        if (!KeepName())
+        {
+            return;
+        }
+
+        var name = GroupNameBox.Text.Trim();
+        if (name.Length == 0)
+        {
+            Say("Give the group a name.");
+            GroupNameBox.Focus();
+            return;
+        }
+
+        var group = App.Groups.Create(name, "", "", InviteCode.Generate(5), App.Settings.DisplayName);
+
+        App.Peers.Restart();
+        App.Finder.PlaceAsync();
+
+        Say(group.Name + " is yours. The invite code is " + group.Code +
+            " - give it to the others.");
+        Log.Info("Started " + group.Name);
+    }
+
+    private async void OnJoin(object sender, RoutedEventArgs e)
+    {
+        if (!KeepName())
+        {
+            return;
+        }
+
+        var code = CodeBox.Text.Trim();
+        if (code.Length == 0)
+        {
+            Say("You need the invite code to ask.");
+            CodeBox.Focus();
+            return;
+        }
+
+        // A typed address is asked directly. Without one, try the peer picked
+        // in the list, then the addresses the find service gives back, in
+        // order until one answers.
+        var typed = JoinAddressBox.Text.Trim();
+        var addresses = new List<(string Host, int Port)>();
+
+        if (typed.Length > 0)
+        {
+            if (!PeerService.TryParseAddress(typed, out var host, out var port))
+            {
+                Say("That address does not look right - it is host:port. Or leave it empty to find the group by its code.");
+                JoinAddressBox.Focus();
+                return;
+            }
+            addresses.Add((host, port));
+        }
+        else if (WhoBox.SelectedItem is string picked)
+        {
+            var open = picked.LastIndexOf('(');
+            if (open >= 0 && PeerService.TryParseAddress(picked[(open + 1)..].TrimEnd(')'), out var host, out var port))
+            {
+                addresses.Add((host, port));
+            }
+        }
+
+        JoinButton.IsEnabled = false;
+        var response = new PeerResponse { Ok = false, Message = "That was refused." };
+
+        foreach (var (host, port) in addresses)
+        {
+            Say("Asking...");
+            response = await App.Peers.RequestJoinAsync(host, port, code, App.Settings.DisplayName);
+            if (response.Ok)
+            {
+                break;
+            }
+        }
+
+        if (!response.Ok && typed.Length == 0)
+        {
+            Say("Looking for the group...");
+            var found = await App.Finder.FindAsync(code);
+            if (found.Addresses.Count == 0 && addresses.Count == 0)
+            {
+                JoinButton.IsEnabled = true;
+                Say(found.Message.Length > 0 ? found.Message : "No group with that code could be found.");
+                return;
+            }
+
+            foreach (var address in found.Addresses)
+            {
+                Say("Asking...");
+                response = await App.Peers.RequestJoinAsync(address.Host, address.Port, code, App.Settings.DisplayName);
+                if (response.Ok || !IsUnreachable(response))
+                {
+                    break;
+                }
+            }
+        }
+
+        JoinButton.IsEnabled = true;
+
+        if (!response.Ok || response.Group == null)
+        {
+            Say(response.Message.Length > 0 ? response.Message : "That was refused.");
+            return;
+        }
+
+        App.Groups.JoinPending(response.Group, code, App.Settings.DisplayName);
+        App.Peers.Restart();
+        Say("Asked to join " + response.Group.Name + ". " + response.Message);
+        Log.Info("Asked to join " + response.Group.Name);
+    }
+
+    private static bool IsUnreachable(PeerResponse response)
+    {
+        return response.Message == "Could not be reached" ||
+               response.Message == "Took too long";
+    }
+
+    private void Say(string text)
+    {
+        ResultText.Text = text;
+    }
+
+    private void OnClose(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}
