@@ -119,10 +119,12 @@ public static class GrantVerifier
                   : otherGrant == null ? ownerGrant
                   : otherGrant.IssuedUtc > ownerGrant.IssuedUtc ? otherGrant : ownerGrant;
             if (g == null) continue;
+            // A member's own signed word that they have left stands over any older decision about them.
+            var left = grants.Any(l => l.IsLeaving && l.SubjectKey == subject && l.IssuedUtc > g.IssuedUtc);
             members.Add(new GroupMember
             {
                 PeerId = g.SubjectPeerId, PublicKey = g.SubjectKey, DisplayName = g.DisplayName,
-                Role = g.Role, Status = g.Status, RequestedUtc = g.IssuedUtc,
+                Role = g.Role, Status = left ? MemberStatus.Declined : g.Status, RequestedUtc = g.IssuedUtc,
                 UpdatedUtc = g.IssuedUtc, DecidedByName = g.IssuerName
             });
         }

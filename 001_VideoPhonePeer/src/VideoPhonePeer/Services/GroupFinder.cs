@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
-using System.Windows.Threading;
 using VideoPhonePeer.Models;
 
 namespace VideoPhonePeer.Services;
@@ -24,18 +23,18 @@ public sealed class GroupFinder
         "No group with that code is online right now. Check the code, and that whoever started " +
         "the group has Video Phone Peer running with \"Ask my router to open the way in\" on.";
 
-    private readonly DispatcherTimer _timer = new() { Interval = GroupLookup.PlaceEvery };
+    private readonly IMainTimer _timer;
 
     private bool _placing;
 
     public GroupFinder(SettingsStore settings, Identity identity,
-                       GroupRegistry groups, PeerService peers)
+                       GroupRegistry groups, PeerService peers, IMainThread main)
     {
         _settings = settings;
         _identity = identity;
         _registry = groups;
         _peers = peers;
-        _timer.Tick += (_, _) => RoundAsync();
+        _timer = main.CreateTimer(GroupLookup.PlaceEvery, () => _ = RoundAsync());
     }
 
     private readonly SettingsStore _settings;

@@ -677,7 +677,7 @@ public sealed class PeerService : IDisposable
 
         // Everyone who answers carries what the group says, so the asker's
         // copy can be brought up to date.
-        reply.Group ??= _main.Invoke(() => group.ForWire(includeCode: true));
+        reply.Group ??= _main.Invoke(() => group.ForWire(includeMembers: true));
         reply.Code ??= _main.Invoke(() => group.CodeSetBy);
 
         return reply;
@@ -728,8 +728,9 @@ public sealed class PeerService : IDisposable
         }
 
         if (theirs is not null) _main.Invoke(() => _groups.Merge(theirs));
+        if (request.Code is { } code && code.GroupId == group.GroupId) _main.Invoke(() => _groups.AbsorbCode(group.GroupId, code));
 
-        reply.Group = _main.Invoke(() => group.ForWire(includeCode: true));
+        reply.Group = _main.Invoke(() => group.ForWire(includeMembers: true));
         reply.Code = _main.Invoke(() => group.CodeSetBy);
         return reply;
     }
@@ -755,7 +756,7 @@ public sealed class PeerService : IDisposable
             return new PeerResponse
             {
                 Ok = true, From = Describe(),
-                Group = _main.Invoke(() => group.ForWire(includeCode: false)),
+                Group = _main.Invoke(() => group.ForWire(includeMembers: false)),
                 Message = "Ask again with a signed request",
             };
 
@@ -771,7 +772,7 @@ public sealed class PeerService : IDisposable
         return new PeerResponse
         {
             Ok = true, From = Describe(),
-            Group = _main.Invoke(() => group.ForWire(includeCode: false)),
+            Group = _main.Invoke(() => group.ForWire(includeMembers: false)),
             Message = "Your request is waiting for someone to let you in",
         };
     }
@@ -805,7 +806,7 @@ public sealed class PeerService : IDisposable
             if (member is not null && member.IsApproved)
             {
                 if (request.InviteCode.Length == 0) request.InviteCode = addressed.Code;
-                request.Group ??= await _main.InvokeAsync(() => addressed.ForWire(includeCode: true));
+                request.Group ??= await _main.InvokeAsync(() => addressed.ForWire(includeMembers: true));
                 request.Code = addressed.CodeSetBy;
             }
             else if (member is not null)
