@@ -89,7 +89,8 @@ sealed class Node : IDisposable
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!on.On(condition))
         {
-            if (DateTime.UtcNow > until) Assert.Fail("Never happened: " + what);
+            if (DateTime.UtcNow > until)
+                Assert.Fail("Never happened: " + what + "\n" + string.Join("\n", Log.Entries.TakeLast(30)));
             await Task.Delay(50);
         }
     }

@@ -94,9 +94,12 @@ public sealed class PeerService : IDisposable
 
     // ------------------------------------------------------------------ lifecycle
 
+    private bool _discover = true;
+
     public void Start(bool discover = true)
     {
         Stop();
+        _discover = discover;
         _stopping = new CancellationTokenSource();
         var token = _stopping.Token;
 
@@ -191,7 +194,8 @@ public sealed class PeerService : IDisposable
         Status = "offline";
     }
 
-    public void Restart() => Start();
+    /// <summary>Starts again as it was started, searching the network only if it was searching.</summary>
+    public void Restart() => Start(_discover);
     public void Dispose() => Stop();
 
     private PeerDescriptor Describe() => new()
