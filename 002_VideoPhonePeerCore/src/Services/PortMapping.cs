@@ -30,7 +30,7 @@ namespace VideoPhonePeer.Services;
 internal sealed class PortMapping
 {
     // UPnP SSDP: the multicast group and port the spec has always said.
-    private static readonly IPEndPoint SsdpEndpoint = new(IPAddress.Parse("239.255.255.250"), 1900);
+    internal static IPEndPoint SsdpEndpoint { get; set; } = new(IPAddress.Parse("239.255.255.250"), 1900);
     private static readonly TimeSpan SearchTimeout = TimeSpan.FromSeconds(3);
 
     private static readonly string[] ServiceTypes =

@@ -21,7 +21,7 @@ namespace VideoPhonePeer.Services;
 public static class Stun
 {
     // Public STUN servers, tried in order.
-    public static readonly (string Host, int Port)[] Servers =
+    public static (string Host, int Port)[] Servers { get; internal set; } =
     {
         ("stun.cloudflare.com", 3478),
     };
