@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using VideoPhonePeer.Core;
 
 namespace VideoPhonePeer.Services;
 

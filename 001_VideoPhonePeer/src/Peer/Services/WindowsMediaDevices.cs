@@ -1,5 +1,4 @@
 using System;
-using VideoPhonePeer.Core;
 
 namespace VideoPhonePeer.Services;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using VideoPhonePeer.Core;
 
 namespace VideoPhonePeer.Services;
 

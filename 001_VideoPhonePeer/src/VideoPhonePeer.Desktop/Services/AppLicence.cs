@@ -298,3 +298,6 @@ public sealed class AppLicence
         }
     }
 }
+
+/// <summary>What came of handing a key to the shop, and the sentence to show for it.</summary>
+public sealed record ActivationResult(bool Ok, string Message);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using static System.Math;
 using System.Runtime.InteropServices;
 using System.Threading;
+using NAudio;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;

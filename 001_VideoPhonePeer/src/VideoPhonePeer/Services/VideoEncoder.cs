@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace VideoPhonePeer.Services;
@@ -67,6 +68,42 @@ public sealed class VideoEncoder
         }
 
         return new Int32Rect(0, 0, width, height);
+    }
+
+    /// <summary>
+    /// One camera frame as JPEG at the send size, or null when it comes sooner after the last
+    /// one than the send rate allows, or cannot be encoded.
+    /// </summary>
+    public byte[]? Encode(CameraFrame frame)
+    {
+        var now = DateTime.UtcNow;
+        if (now - _lastSent < TimeSpan.FromSeconds(1.0 / TargetFps) || frame.Width <= 0 || frame.Height <= 0)
+        {
+            return null;
+        }
+
+        try
+        {
+            // The camera's fourth byte is padding, not transparency.
+            var picture = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Bgr32, null, frame.Bgra, frame.Width * 4);
+            var cropped = new CroppedBitmap(picture, CropToSendShape(frame.Width, frame.Height));
+            var scaled = new TransformedBitmap(cropped, new ScaleTransform(
+                SendWidth / (double)cropped.PixelWidth, SendHeight / (double)cropped.PixelHeight));
+
+            var encoder = new JpegBitmapEncoder { QualityLevel = Quality };
+            encoder.Frames.Add(BitmapFrame.Create(scaled));
+            using var stream = new MemoryStream();
+            encoder.Save(stream);
+
+            _lastSent = now;
+            var jpeg = stream.ToArray();
+            Measure(jpeg.Length);
+            return jpeg;
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     /// <summary>Watches what was just put on the wire and steers the quality.</summary>
