@@ -49,6 +49,9 @@ public sealed class AppSettings
     public double RingVolume { get; set; } = 0.7;
     public RingTone RingTone { get; set; }
 
+    // ----- Look -----
+    public Theme.Mode Theme { get; set; }
+
     // ----- Video screen -----
     public bool ShowActivity { get; set; } = false;
     public bool ShowChat { get; set; } = false;

@@ -111,6 +111,12 @@ using System.Text.Json;
     /// <summary>The tone played for a call. Chosen per peer.</summary>
     public enum RingTone { Bell, DeepBell, Doorbell, MusicBox, Pluck, Chime }
 
+    /// <summary>How the windows look. The desktop applies it (ApplyMode); the setting lives here.</summary>
+    public static class Theme
+    {
+        public enum Mode { System, Light, Dark }
+    }
+
     /// <summary>How far one participant of a call has got.</summary>
     public enum ParticipantState
     {
