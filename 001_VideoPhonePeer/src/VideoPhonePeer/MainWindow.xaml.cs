@@ -45,6 +45,7 @@ public partial class MainWindow : Window, IPanelHost
         NoGroupNameBox.Text = App.Settings.DisplayName;
         NoGroupCode.Submitted += () => OnJoinGroup(this, new RoutedEventArgs());
         CallStage.Attach(App.Calls);
+        CallStage.FullScreenToggled += OnFullScreenToggled;
         App.Updates.Changed += RefreshUpdate;
         RefreshUpdate();
         App.LicenceChanged += RefreshLicence;
@@ -147,7 +148,7 @@ public partial class MainWindow : Window, IPanelHost
             case nameof(CallService.Knocking):
                 Dispatcher.BeginInvoke(() =>
                 {
-                    if (App.Calls.State == CallState.InCall || App.Calls.Knocking) ClosePanel();
+                    if (App.Calls.InCall || App.Calls.Knocking) ClosePanel();
                 });
                 break;
         }
@@ -156,8 +157,8 @@ public partial class MainWindow : Window, IPanelHost
     /// <summary>The video messages received, sent and still being carried, newest first.</summary>
     private void RebuildMessages()
     {
-        var all = App.Messages.Received.Where(m => m.Kind == MessageKind.Video)
-            .Concat(App.Messages.Outgoing.Where(m => m.Kind == MessageKind.Video))
+        var all = App.Messages.Received.Where(m => m.Kind == MessageKind.Voice)
+            .Concat(App.Messages.Outgoing.Where(m => m.Kind == MessageKind.Voice))
             .Concat(App.Messages.Carrying)
             .OrderByDescending(m => m.RecordedUtc)
             .ToList();
@@ -432,7 +433,7 @@ public partial class MainWindow : Window, IPanelHost
             .Select(r => new CallPickerPanel.Option(r.Peer ?? new PeerInfo { PeerId = r.Member.PeerId, Name = r.Member.DisplayName },
                 r.Name, r.CanCall,
                 r.CanCall ? "" : r.Member.IsPending ? "waiting to be let in" : "offline"));
-        ShowPanel(new CallPickerPanel(options, maxChosen: 3, groupCall: false, chosen => App.Calls.CallAsync(chosen)), 440);
+        ShowPanel(new CallPickerPanel(options, room: 3, adding: false, chosen => App.Calls.CallAsync(chosen)), 440);
     }
 
     private void OnWaiting(object sender, RoutedEventArgs e)
@@ -465,7 +466,7 @@ public partial class MainWindow : Window, IPanelHost
 
         List<(string host, int port)> peers = App.Peers.Peers.Select(p => (p.Host, p.Port)).ToList();
         NoGroupJoinButton.IsEnabled = false;
-        GroupJoiner.Outcome outcome = await App.Joiner.JoinAsync(NoGroupCode.Code, peers, showTrialOffer: false, status: t => NoGroupStatus.Text = t);
+        GroupJoiner.Outcome outcome = await App.Joiner.JoinAsync(NoGroupCode.Code, peers, typedOnly: false, say: t => NoGroupStatus.Text = t);
         NoGroupJoinButton.IsEnabled = true;
         NoGroupStatus.Text = outcome.Message;
         if (!outcome.Ok) return;

@@ -18,7 +18,7 @@ public sealed class PersonRow
 
     /// <summary>Everybody <paramref name="group"/> should show: all it lists, bar any that have left.</summary>
     public static IEnumerable<GroupMember> Listed(GroupProfile group) =>
-        group.Members.Where(m => m.Status != MemberStatus.Left);
+        group.Members.Where(m => m.Status != MemberStatus.Declined);
 
     public string Name => IsMe ? $"{Member.DisplayName} (you)" : Member.DisplayName;
 
@@ -52,26 +52,6 @@ public sealed class PersonRow
         : $"{RoleText} - {(Peer is not null ? "online" : "offline")}";
 
     public override string ToString() => Name;
-}
-
-/// <summary>A group that has been opened and whose members are shown under it inside the conversations list.</summary>
-public sealed class GroupNode
-{
-    public GroupNode(GroupProfile group, string label, bool active, List<MemberNode> members)
-    {
-        Group = group;
-        Label = label;
-        Weight = active ? FontWeights.SemiBold : FontWeights.Normal;
-        Members = members;
-    }
-
-    public GroupProfile Group { get; }
-    public string Label { get; }
-
-    /// <summary>Bolder on the group that is on screen, since more than the one can now be open at once.</summary>
-    public FontWeight Weight { get; }
-    public List<MemberNode> Members { get; }
-    public bool IsExpanded { get; set; } = true;
 }
 
 /// <summary>One member shown under their group. The dot is the accent colour while they wait to be let in,

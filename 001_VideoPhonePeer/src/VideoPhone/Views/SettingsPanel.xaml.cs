@@ -1,26 +1,44 @@
 using System;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using VideoPhonePeer.Models;
 using VideoPhonePeer.Services;
 
 namespace VideoPhonePeer.Views;
 
 /// <summary>
-/// Settings for the name the others see, ringing and call sound, the camera, how this
-/// machine is reached over the network, and how the app starts and looks.
-/// Each tab on the left shows one panel of settings.
+/// Settings for the groups and the people in them, the name the others see, ringing and
+/// call sound, the camera, how this machine is reached over the network, messages, and how
+/// the app starts, looks and is licensed. Each tab on the left shows one panel of settings.
 /// </summary>
-public partial class SettingsWindow : Window
+public partial class SettingsPanel : UserControl
 {
+    /// <summary>The tabs, named as the settings menu's tags name them.</summary>
+    public enum Tab { Groups, People, Camera, Sound, Calls, Messages, App }
+
     private bool _ready;
 
-    public SettingsWindow()
+    public SettingsPanel()
     {
         InitializeComponent();
         Reload();
         _ready = true;
+        // A test ring only plays while this panel is open; a real incoming ring is left alone.
+        Unloaded += (_, _) => { if (App.Calls.State != CallState.Incoming) App.Ringer.Stop(); };
     }
+
+    /// <summary>Opens the panel at one tab.</summary>
+    public void Show(Tab tab) => (tab switch
+    {
+        Tab.Groups => GroupsTab,
+        Tab.People => YouTab,
+        Tab.Camera => CameraTab,
+        Tab.Sound => SoundTab,
+        Tab.Calls => NetworkTab,
+        Tab.Messages => MessagesTab,
+        _ => AppTab,
+    }).IsChecked = true;
 
     /// <summary>
     /// Shows the panel that belongs to the checked tab. The first tab is checked while the
@@ -29,6 +47,8 @@ public partial class SettingsWindow : Window
     private void OnTabChecked(object sender, RoutedEventArgs e)
     {
         if (AppPanel is null) return;
+        GroupsPanel.Visibility = Visible(GroupsTab);
+        MessagesPanel.Visibility = Visible(MessagesTab);
         YouPanel.Visibility = Visible(YouTab);
         SoundPanel.Visibility = Visible(SoundTab);
         CameraPanel.Visibility = Visible(CameraTab);
@@ -84,6 +104,178 @@ public partial class SettingsWindow : Window
             : "This machine has no network address right now.";
 
         FillCameras();
+        FillGroups();
+        FillPeople();
+        ShowLicence();
+    }
+
+    // --- Groups ---------------------------------------------------------------
+
+    /// <summary>One of this machine's groups, with its code, and Leave where leaving is allowed.</summary>
+    private sealed record GroupRow(GroupProfile Group, string Name, string Code, Visibility LeaveVisibility);
+
+    private void FillGroups()
+    {
+        GroupsList.ItemsSource = App.Groups.Groups
+            .Select(g => new GroupRow(g, MainWindow.LabelFor(g), g.Code,
+                App.Groups.CanLeave(g) ? Visibility.Visible : Visibility.Collapsed))
+            .ToList();
+
+        var active = App.Groups.Active;
+        AdminPart.Visibility = active is not null && App.Groups.IAmAdmin ? Visibility.Visible : Visibility.Collapsed;
+        AdminHeading.Text = active is null ? "" : active.Name + ": a new name, or a new code";
+        GroupNameBox.Text = active?.Name ?? "";
+
+        MessagesHint.Text = active is null
+            ? "Messages go to the people in a group. Create or join one first."
+            : "Write to everybody in " + active.Name + ", or to one of them. Each gets a sealed copy, carried by the others until they are back.";
+        WriteGroupButton.IsEnabled = active is not null && App.Groups.IAmApproved;
+    }
+
+    private void OnCreateGroup(object sender, RoutedEventArgs e)
+        => Panels.HostOf(this)?.ShowPanel(new WelcomePanel(WelcomePanel.Mode.Create), 620);
+
+    private void OnJoinGroup(object sender, RoutedEventArgs e)
+        => Panels.HostOf(this)?.ShowPanel(new WelcomePanel(WelcomePanel.Mode.Join), 620);
+
+    /// <summary>Says so to the others first, signed, so they stop counting this machine in.</summary>
+    private async void OnLeaveGroup(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not GroupRow row) return;
+        App.Groups.SignLeaving(row.Group);
+        await App.Peers.TellGroupAsync(row.Group);
+        if (App.Groups.Leave(row.Group)) ResultText.Text = "You have left " + row.Group.Name + ".";
+        FillGroups();
+        FillPeople();
+    }
+
+    private void OnRenameGroup(object sender, RoutedEventArgs e)
+    {
+        var group = App.Groups.Active;
+        var name = GroupNameBox.Text.Trim();
+        if (group is null || name.Length == 0 || name == group.Name) return;
+        if (App.Groups.NameTaken(name, group.GroupId))
+        {
+            ResultText.Text = "Another of your groups is already called that.";
+            return;
+        }
+        App.Groups.UpdateProfile(group, name, group.Description);
+        App.Peers.AnnounceToGroup(group);
+        FillGroups();
+    }
+
+    /// <summary>The old code stops letting anybody in; the members pick up the new one as they meet.</summary>
+    private void OnNewCode(object sender, RoutedEventArgs e)
+    {
+        var group = App.Groups.Active;
+        if (group is null || !App.Groups.ChangeCode(group, InviteCode.Generate(), App.Settings.DisplayName)) return;
+        App.Peers.AnnounceToGroup(group);
+        ResultText.Text = "The new invite code is " + group.Code + ".";
+        FillGroups();
+    }
+
+    // --- People -----------------------------------------------------------------
+
+    private void FillPeople()
+    {
+        var group = App.Groups.Active;
+        PeopleHeading.Text = group is null ? "" : "People in " + group.Name;
+        if (group is null)
+        {
+            PeopleList.ItemsSource = null;
+            return;
+        }
+
+        var mine = App.Groups.MyPeerId;
+        PeopleList.ItemsSource = PersonRow.Listed(group)
+            .OrderByDescending(m => m.IsPending).ThenByDescending(m => m.Role)
+            .ThenBy(m => m.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+            .Select(m => new PersonRow
+            {
+                Member = m, Peer = App.Peers.Peers.FirstOrDefault(p => p.PeerId == m.PeerId),
+                IAmAdmin = group.CanAdminister(mine), IsMe = m.PeerId == mine,
+            })
+            .ToList();
+    }
+
+    private static PersonRow? RowOf(object sender) => (sender as FrameworkElement)?.DataContext as PersonRow;
+
+    /// <summary>Lets them in, and tells the group, which is how the one let in finds out.</summary>
+    private void OnLetIn(object sender, RoutedEventArgs e) => Decide(sender, App.Groups.Approve);
+
+    private void OnDecline(object sender, RoutedEventArgs e) => Decide(sender, App.Groups.Decline);
+
+    private void Decide(object sender, Func<GroupProfile, GroupMember, string, bool> decide)
+    {
+        var group = App.Groups.Active;
+        if (group is null || RowOf(sender) is not { } row) return;
+        if (decide(group, row.Member, App.Settings.DisplayName)) App.Peers.AnnounceToGroup(group);
+        FillPeople();
+    }
+
+    private void OnRemovePerson(object sender, RoutedEventArgs e)
+    {
+        var group = App.Groups.Active;
+        if (group is null || RowOf(sender) is not { } row) return;
+        if (App.Groups.Remove(group, row.Member)) App.Peers.AnnounceToGroup(group);
+        FillPeople();
+    }
+
+    private void OnCallPerson(object sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is not { Peer: { } peer }) return;
+        Panels.Close(this);
+        _ = App.Calls.CallAsync(peer);
+    }
+
+    private void OnWritePerson(object sender, RoutedEventArgs e)
+    {
+        var group = App.Groups.Active;
+        if (group is null || RowOf(sender) is not { } row) return;
+        Panels.HostOf(this)?.ShowPanel(new SayPanel(group.GroupId, row.Member.PeerId, row.Member.DisplayName), 480);
+    }
+
+    // --- Messages ---------------------------------------------------------------
+
+    private void OnWriteGroup(object sender, RoutedEventArgs e)
+    {
+        var group = App.Groups.Active;
+        if (group is null) return;
+        var people = group.Members
+            .Where(m => m.IsApproved && m.PeerId != App.Groups.MyPeerId)
+            .Select(m => new SayPanel.Recipient(m.PeerId, m.DisplayName));
+        Panels.HostOf(this)?.ShowPanel(new SayPanel(group.GroupId, people), 480);
+    }
+
+    // --- Licence ----------------------------------------------------------------
+
+    private void ShowLicence()
+    {
+        TrialText.Text = App.Unlocked ? "This copy is unlocked. Thank you."
+            : App.Trial.DaysLeft == 1 ? "The free trial ends today. A key unlocks it for good."
+            : $"{App.Trial.DaysLeft} days of the free trial left, until {App.Trial.LastDay:d MMMM}. A key unlocks it for good.";
+    }
+
+    private async void OnActivate(object sender, RoutedEventArgs e)
+    {
+        if (KeyBox.Text.Trim().Length == 0) return;
+        ActivateButton.IsEnabled = false;
+        var result = await App.Licence.ActivateAsync(KeyBox.Text);
+        ActivateButton.IsEnabled = true;
+        LicenceResult.Text = result.Message;
+        if (result.Ok) App.RestartUnlocked();
+        ShowLicence();
+    }
+
+    private void OnBuy(object sender, RoutedEventArgs e) => Open(AppLicence.BuyUrl);
+
+    private void OnFindKey(object sender, RoutedEventArgs e) => Open(AppLicence.FindKeyUrl);
+
+    private void Open(string url)
+    {
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        { LicenceResult.Text = "Could not open the page: " + ex.Message; }
     }
 
     private void FillCameras()
@@ -267,14 +459,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    private void OnClose(object sender, RoutedEventArgs e) => Close();
-
-    protected override void OnClosed(EventArgs e)
-    {
-        // A test ring only plays while this window is open; a real incoming ring is left alone.
-        if (App.Calls.State != CallState.Incoming) App.Ringer.Stop();
-        base.OnClosed(e);
-    }
+    private void OnClose(object sender, RoutedEventArgs e) => Panels.Close(this);
 
     private sealed record ThemeChoice(Theme.Mode Mode, string Name)
     {

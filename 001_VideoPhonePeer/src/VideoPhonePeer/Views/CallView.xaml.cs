@@ -128,7 +128,7 @@ public partial class CallView : UserControl
         if (_calls == null) return;
 
         PaintMeter();
-        if (_calls.State == CallState.Connected || App.Messages.IsRecording) Paint();
+        if (_calls.State == CallState.Talking || App.Messages.IsRecording) Paint();
     }
 
     private void OnCallChanged(object sender, PropertyChangedEventArgs e)
@@ -227,10 +227,10 @@ public partial class CallView : UserControl
             return;
         }
 
-        var tiles = state is CallState.Calling or CallState.Connecting or CallState.Connected;
+        var tiles = state is CallState.Ringing or CallState.Connecting or CallState.Talking;
         Tiles.Visibility = tiles ? Visibility.Visible : Visibility.Collapsed;
 
-        if (state == CallState.Connected)
+        if (state == CallState.Talking)
         {
             var other = _calls.Others.FirstOrDefault(p => p.State == ParticipantState.Connected);
             PaintMine(_calls.MyPicture as ImageSource,
@@ -248,7 +248,7 @@ public partial class CallView : UserControl
         WaitingText.Text = tiles ? "" : _calls.Status;
         WaitingText.Visibility = tiles ? Visibility.Collapsed : Visibility.Visible;
 
-        var connected = state == CallState.Connected;
+        var connected = state == CallState.Talking;
         ClockText.Text = connected ? $"{_calls.Elapsed:mm\\:ss}" : "";
         CallInfo.Visibility = connected ? Visibility.Visible : Visibility.Collapsed;
         RateText.Text = !connected
@@ -348,7 +348,7 @@ public partial class CallView : UserControl
     private void PaintMeter()
     {
         var level = _check.Running ? _check.Level
-            : _calls.State == CallState.Connected ? _calls.MicLevel
+            : _calls.State == CallState.Talking ? _calls.MicLevel
             : 0;
         var fill = Math.Sqrt(Math.Clamp(level, 0, 1));
         MeterFill.Width = Math.Max(0, (MeterTrack.ActualWidth - 2) * fill);
@@ -493,7 +493,7 @@ public partial class CallView : UserControl
             return;
         }
 
-        Panels.HostOf(this)?.ShowPanel(new CallPickerPanel(free, _calls.Room, add: true, chosen =>
+        Panels.HostOf(this)?.ShowPanel(new CallPickerPanel(free, _calls.Room, adding: true, chosen =>
         {
             _ = _calls.AddAsync(chosen);
         }), 440, false, null);
@@ -598,7 +598,7 @@ public partial class CallView : UserControl
         var text = ChatBox.Text;
         if (text.Trim().Length == 0) return;
 
-        if (_calls.State == CallState.Connected)
+        if (_calls.State == CallState.Talking)
         {
             _calls.SendChat(text);
             ChatBox.Clear();
@@ -643,11 +643,11 @@ public partial class CallView : UserControl
             others.OrderByDescending(Online).Select(m => new CallPickerPanel.Option(
                 new PeerInfo { PeerId = m.PeerId, Name = m.DisplayName },
                 m.DisplayName,
-                enabled: true,
-                reason: Online(m) ? "" : "offline - gets it when back")),
-            selected: others.Count,
-            add: false,
-            chosen: picked => Deliver(group,
+                Available: true,
+                Note: Online(m) ? "" : "offline - gets it when back")),
+            room: others.Count,
+            adding: false,
+            ring: picked => Deliver(group,
                 others.Where(m => picked.Any(p => p.PeerId == m.PeerId)).ToList(), text));
         picker.ForMessage();
         Panels.HostOf(this)?.ShowPanel(picker, 440, false, null);
@@ -702,8 +702,8 @@ public partial class CallView : UserControl
             "Clear this chat?",
             $"Everything said in {group.Name} is deleted from this computer. " +
             "Everybody else keeps their own copy.",
-            action: "Clear",
-            perform: () => App.Chat.Clear(group.GroupId)), 480, false, null);
+            okText: "Clear",
+            ok: () => App.Chat.Clear(group.GroupId)), 480, false, null);
     }
 
     /// <summary>

@@ -45,8 +45,8 @@ public partial class ExpiredWindow : Window
 	}
 
 	/// <summary>Both open a page in the browser.</summary>
-	private void OnBuy(object sender, RoutedEventArgs e) => Open("https://software.example/videophonepeer/buy/");
-	private void OnFindKey(object sender, RoutedEventArgs e) => Open("https://software.example/videophonepeer/key/");
+	private void OnBuy(object sender, RoutedEventArgs e) => Open(AppLicence.BuyUrl);
+	private void OnFindKey(object sender, RoutedEventArgs e) => Open(AppLicence.FindKeyUrl);
 
 	private void Open(string url)
 	{

@@ -1,29 +1,28 @@
 using System.Windows;
+using System.Windows.Controls;
 using VideoPhonePeer.Models;
 using VideoPhonePeer.Services;
 
 namespace VideoPhonePeer.Views;
 
 /// <summary>
-/// The first window a new user sees. One bare choice: start a group, or
+/// The first panel a new user sees. One bare choice: start a group, or
 /// join one. Everything it writes goes to the same settings and group list
 /// the rest of the app reads.
 /// </summary>
-public partial class WelcomeWindow : Window
+public partial class WelcomePanel : UserControl
 {
-    public WelcomeWindow()
+    /// <summary>Which of the two the panel is opened for.</summary>
+    public enum Mode { Create, Join }
+
+    public WelcomePanel(Mode mode)
     {
         InitializeComponent();
 
         NameBox.Text = App.Settings.DisplayName;
         NameCard.Visibility = App.Settings.SetUp ? Visibility.Collapsed : Visibility.Visible;
-
-        // With the name already on record there is one less thing to do, so the
-        // window is a little shorter than it is on the very first run.
-        if (NameCard.Visibility == Visibility.Collapsed)
-        {
-            Height = 600;
-        }
+        CreatePart.Visibility = mode == Mode.Create ? Visibility.Visible : Visibility.Collapsed;
+        JoinPart.Visibility = mode == Mode.Join ? Visibility.Visible : Visibility.Collapsed;
 
         GroupNameBox.Text = App.Settings.DisplayName.Length > 0
             ? App.Settings.DisplayName + "'s family"
@@ -91,10 +90,10 @@ public partial class WelcomeWindow : Window
             return;
         }
 
-        var group = App.Groups.Create(name, "", "", InviteCode.Generate(5), App.Settings.DisplayName);
+        var group = App.Groups.Create(name, InviteCode.Generate(5), App.Settings.DisplayName);
 
         App.Peers.Restart();
-        App.Finder.PlaceAsync();
+        _ = App.Finder.PlaceAsync();
 
         Say(group.Name + " is yours. The invite code is " + group.Code +
             " - give it to the others.");
@@ -142,58 +141,9 @@ public partial class WelcomeWindow : Window
         }
 
         JoinButton.IsEnabled = false;
-        var response = new PeerResponse { Ok = false, Message = "That was refused." };
-
-        foreach (var (host, port) in addresses)
-        {
-            Say("Asking...");
-            response = await App.Peers.RequestJoinAsync(host, port, code, App.Settings.DisplayName);
-            if (response.Ok)
-            {
-                break;
-            }
-        }
-
-        if (!response.Ok && typed.Length == 0)
-        {
-            Say("Looking for the group...");
-            var found = await App.Finder.FindAsync(code);
-            if (found.Addresses.Count == 0 && addresses.Count == 0)
-            {
-                JoinButton.IsEnabled = true;
-                Say(found.Message.Length > 0 ? found.Message : "No group with that code could be found.");
-                return;
-            }
-
-            foreach (var address in found.Addresses)
-            {
-                Say("Asking...");
-                response = await App.Peers.RequestJoinAsync(address.Host, address.Port, code, App.Settings.DisplayName);
-                if (response.Ok || !IsUnreachable(response))
-                {
-                    break;
-                }
-            }
-        }
-
+        var outcome = await App.Joiner.JoinAsync(code, addresses, typedOnly: typed.Length > 0, say: Say);
         JoinButton.IsEnabled = true;
-
-        if (!response.Ok || response.Group == null)
-        {
-            Say(response.Message.Length > 0 ? response.Message : "That was refused.");
-            return;
-        }
-
-        App.Groups.JoinPending(response.Group, code, App.Settings.DisplayName);
-        App.Peers.Restart();
-        Say("Asked to join " + response.Group.Name + ". " + response.Message);
-        Log.Info("Asked to join " + response.Group.Name);
-    }
-
-    private static bool IsUnreachable(PeerResponse response)
-    {
-        return response.Message == "Could not be reached" ||
-               response.Message == "Took too long";
+        Say(outcome.Message);
     }
 
     private void Say(string text)
@@ -203,6 +153,6 @@ public partial class WelcomeWindow : Window
 
     private void OnClose(object sender, RoutedEventArgs e)
     {
-        Close();
+        Panels.Close(this);
     }
 }
