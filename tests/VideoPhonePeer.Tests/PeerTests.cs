@@ -10,7 +10,11 @@ public class PeerTests
     {
         using var ann = new Node("Ann");
         using var ben = new Node("Ben");
+        // Whoever hears of a peer being listed (the postbox) may dial it there and then.
+        var listedAt = new List<string>();
+        ben.Peers.Peers.CollectionChanged += (_, e) => listedAt.AddRange(e.NewItems?.Cast<PeerInfo>().Select(p => p.Address) ?? []);
         await Family.Join(ann, ben, Family.Create(ann));
+        Assert.Equal([ann.Address], listedAt);
 
         Assert.Equal("Found Ben.", await ann.OnAsync(() => ann.Peers.AddManualPeerAsync(ben.Address)));
         Assert.True(ben.SeenBy(ann).IsManual);

@@ -24,7 +24,6 @@ public static class Log
     private static void Add(string text)
     {
         var line = $"{DateTime.Now:HH:mm:ss}  {text}";
-        System.Diagnostics.Debug.WriteLine(line);
         lock (Entries)
         {
             Entries.Add(line);

@@ -310,7 +310,8 @@ public sealed class PeerService : IDisposable
         var peer = Peers.FirstOrDefault(p => p.PeerId == them.PeerId);
         if (peer is null)
         {
-            peer = new PeerInfo { PeerId = them.PeerId };
+            // Whole before it is listed: whoever hears of the addition may call it at once.
+            peer = new PeerInfo { PeerId = them.PeerId, Name = them.Name, Host = host, Port = them.Port };
             Peers.Add(peer);
             Log.Info($"Found {them.Name} at {host}:{them.Port}");
         }
