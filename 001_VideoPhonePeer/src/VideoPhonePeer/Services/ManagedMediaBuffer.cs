@@ -7,7 +7,7 @@ namespace VideoPhonePeer.Services;
 /// read from and write into it directly: the echo canceller's input and output, 10 ms at a time.
 /// </summary>
 [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-internal sealed class ManagedMediaBuffer : VoiceDsp.IMediaBuffer, IDisposable
+public sealed class ManagedMediaBuffer : VoiceDsp.IMediaBuffer, IDisposable
 {
     private readonly byte[] _data;
     private GCHandle _pin;

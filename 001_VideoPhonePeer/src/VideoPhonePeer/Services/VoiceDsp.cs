@@ -7,7 +7,7 @@ namespace VideoPhonePeer.Services;
 /// DirectX Media Object: its interfaces in vtable order, the structures it is fed, and the
 /// property keys and media-type GUIDs it is set up with (wmcodecdsp.h, dmo.h, uuids.h).
 /// </summary>
-internal static class VoiceDsp
+public static class VoiceDsp
 {
     /// <summary>CLSID_CWMAudioAEC.</summary>
     [ComImport, Guid("745057c7-f353-4f2d-a7ee-58434477730e")]
