@@ -89,24 +89,12 @@ public sealed class PeerChannel : IDisposable
             await WriteFrameAsync(JsonSerializer.SerializeToUtf8Bytes(mine, AppPaths.Json), token).ConfigureAwait(false);
         }
 
+        // Derived as a call's are (CallLink.Keys), under this protocol's preamble: one key each
+        // way, the first carrying what the dialler says.
         var (client, server) = dialling ? (mine, theirs) : (theirs, mine);
-        byte[] secret;
-        try
-        {
-            using var other = ECDiffieHellman.Create();
-            other.ImportSubjectPublicKeyInfo(Convert.FromBase64String(theirs.Ephemeral), out _);
-            secret = ecdh.DeriveKeyFromHash(other.PublicKey, HashAlgorithmName.SHA256);
-        }
-        catch (Exception ex) when (ex is FormatException or CryptographicException)
-        {
-            throw new IOException("That peer's handshake key could not be read.");
-        }
-
-        // One key each way: the first half carries what the dialler says, the second what it hears.
-        var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 64,
-                                  Convert.FromBase64String(client.Nonce), Handshake.Transcript(client, server));
-        _sealing = new AesGcm(dialling ? keys[..32] : keys[32..], TagBytes);
-        _opening = new AesGcm(dialling ? keys[32..] : keys[..32], TagBytes);
+        var (send, receive) = CallLink.Keys(ecdh, theirs.Ephemeral, client, server, Handshake.PeerPreamble);
+        _sealing = new AesGcm(dialling ? send : receive, TagBytes);
+        _opening = new AesGcm(dialling ? receive : send, TagBytes);
         RemotePeerId = Identity.PeerIdFor(theirs.Key);
     }
 

@@ -452,7 +452,7 @@ internal sealed class CallLink : IDisposable
         }
     }
 
-    private static (byte[] send, byte[] receive) Keys(ECDiffieHellman mine, string theirEphemeral, Handshake client, Handshake server)
+    internal static (byte[] send, byte[] receive) Keys(ECDiffieHellman mine, string theirEphemeral, Handshake client, Handshake server, string preamble = Call)
     {
         using var theirs = ECDiffieHellman.Create();
         try
@@ -465,7 +465,7 @@ internal sealed class CallLink : IDisposable
         }
 
         var secret = mine.DeriveKeyFromHash(theirs.PublicKey, HashAlgorithmName.SHA256);
-        var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 64, Convert.FromBase64String(client.Nonce), Handshake.Transcript(client, server, Call));
+        var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 64, Convert.FromBase64String(client.Nonce), Handshake.Transcript(client, server, preamble));
         return (keys[..32], keys[32..]);
     }
 
