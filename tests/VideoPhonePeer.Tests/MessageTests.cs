@@ -54,7 +54,16 @@ public class MessageTests
 
         cat.On(() => cat.Peers.Stop());
         Assert.Equal(1, ann.On(() => ann.Messages.Say("Feed the cat", id, cat.Identity.PeerId)));
-        await Node.Eventually(ben, () => ben.Messages.Carrying.Count == 1, "Ben carries it");
+        Assert.Equal(1, ann.On(() => ann.Messages.Say("Water the plants", id, cat.Identity.PeerId)));
+        await Node.Eventually(ben, () => ben.Messages.Carrying.Count == 2, "Ben carries both");
+
+        // A carried message that is deleted is no longer carried.
+        var plants = ann.On(() => ann.Messages.Outgoing.Single(m => m.Text == "Water the plants").Id);
+        Assert.False(ben.On(() =>
+        {
+            ben.Messages.Remove(ben.Messages.Carrying.Single(m => m.Id == plants));
+            return ben.Messages.Carrying.Any(m => m.Id == plants);
+        }));
 
         cat.On(() => cat.Peers.Start(discover: false));
         await Family.Meet(cat, ben);

@@ -90,7 +90,7 @@ sealed class Node : IDisposable
         while (!on.On(condition))
         {
             if (DateTime.UtcNow > until)
-                Assert.Fail("Never happened: " + what + "\n" + string.Join("\n", Log.Entries.TakeLast(30)));
+                Assert.Fail("Never happened: " + what + "\n" + string.Join("\n", Log.Entries.Take(30)));
             await Task.Delay(50);
         }
     }

@@ -84,7 +84,7 @@ public partial class App : Application
         Chat = new Chat(paths);
         Finder = new GroupFinder(SettingsStore, Identity, Groups, Peers, main);
         Joiner = new GroupJoiner(SettingsStore, Peers, Finder, Groups);
-        Ringer = new Ringer();
+        Ringer = new Ringer { Tone = Settings.RingTone, Volume = Settings.RingVolume };
         Updates = new UpdateCheck(SettingsStore);
 
         JoinParts();

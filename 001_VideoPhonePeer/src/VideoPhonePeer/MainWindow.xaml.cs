@@ -148,7 +148,7 @@ public partial class MainWindow : Window, IPanelHost
             case nameof(CallService.Knocking):
                 Dispatcher.BeginInvoke(() =>
                 {
-                    if (App.Calls.InCall || App.Calls.Knocking) ClosePanel();
+                    if (App.Calls.Busy || App.Calls.Knocking) ClosePanel();
                 });
                 break;
         }

@@ -170,6 +170,7 @@ public partial class SettingsPanel : UserControl
         var group = App.Groups.Active;
         if (group is null || !App.Groups.ChangeCode(group, InviteCode.Generate(), App.Settings.DisplayName)) return;
         App.Peers.AnnounceToGroup(group);
+        _ = App.Finder.PlaceAsync();
         ResultText.Text = "The new invite code is " + group.Code + ".";
         FillGroups();
     }

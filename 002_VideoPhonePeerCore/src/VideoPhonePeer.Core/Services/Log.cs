@@ -12,8 +12,9 @@ public static class Log
     private const int Keep = 200;
 
     /// <summary>
-    /// The recent lines, oldest first. Written from any thread under a lock on the collection
-    /// itself, which is the lock the window synchronises its view of it on.
+    /// The recent lines, newest first, so the top of the activity list is always the latest.
+    /// Written from any thread under a lock on the collection itself, which is the lock the
+    /// window synchronises its view of it on.
     /// </summary>
     public static ObservableCollection<string> Entries { get; } = new();
 
@@ -26,8 +27,8 @@ public static class Log
         var line = $"{DateTime.Now:HH:mm:ss}  {text}";
         lock (Entries)
         {
-            Entries.Add(line);
-            while (Entries.Count > Keep) Entries.RemoveAt(0);
+            Entries.Insert(0, line);
+            while (Entries.Count > Keep) Entries.RemoveAt(Entries.Count - 1);
         }
     }
 }

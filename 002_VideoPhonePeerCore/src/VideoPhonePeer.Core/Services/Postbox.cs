@@ -80,7 +80,7 @@ public sealed class Postbox : IDisposable
 
     public event Action<Message>? TextArrived;
 
-    public int Unheard => Received.Count(m => !m.Heard);
+    public int Unheard => Received.Count(m => m.Kind == MessageKind.Voice && !m.Heard);
 
     // ------------------------------------------------------------------
     // Recording
@@ -521,6 +521,7 @@ public sealed class Postbox : IDisposable
     {
         Received.Remove(message);
         Outgoing.Remove(message);
+        Carrying.Remove(message);
         Delete(message);
         Save();
         Changed?.Invoke();
