@@ -120,12 +120,8 @@ public partial class App : Application
     {
         if (Calls.State == CallState.Incoming)
         {
-            if (Settings.RingAudibly)
-            {
-                Ringer.Tone = Settings.RingTone;
-                Ringer.Volume = Settings.RingVolume;
-                Ringer.Start();
-            }
+            // The ringer holds the saved tone and volume: made with them, and kept to them by Settings.
+            if (Settings.RingAudibly) Ringer.Start();
             ShowMain();
         }
         else
