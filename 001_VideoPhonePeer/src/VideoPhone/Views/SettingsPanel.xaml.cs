@@ -319,9 +319,9 @@ public partial class SettingsPanel : UserControl
     {
         if (!_ready) return;
         App.Ringer.Volume = e.NewValue;
-        ShowRingVolume();
         App.Settings.RingVolume = App.Ringer.Volume;
         App.SettingsStore.Save();
+        ShowRingVolume();
     }
 
     private void ShowRingVolume() => RingVolumeText.Text =
