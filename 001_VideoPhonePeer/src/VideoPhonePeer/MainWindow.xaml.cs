@@ -402,14 +402,14 @@ public partial class MainWindow : Window, IPanelHost
     }
 
     /// <summary>
-    /// While waiting to be let in, this machine announces itself to each peer once.
+    /// While waiting to be let in, this machine announces itself to each peer once for each group.
     /// </summary>
     private void CatchUp()
     {
         GroupProfile? group = App.Groups.Active;
         if (group is null || App.Groups.IAmApproved) return;
         foreach (PeerInfo peer in App.Peers.Peers.ToList())
-            if (_greeted.Add(peer.PeerId)) _ = App.Peers.AnnounceAsync(peer, group.GroupId);
+            if (_greeted.Add(group.GroupId + " " + peer.PeerId)) _ = App.Peers.AnnounceAsync(peer, group.GroupId);
     }
 
     private readonly ObservableCollection<PersonRow> _rows = new();
@@ -575,6 +575,7 @@ public partial class MainWindow : Window, IPanelHost
         {
             App.Peers.Peers.CollectionChanged -= OnPeersChanged;
             App.Groups.Changed -= Rebuild;
+            App.Messages.Changed -= RebuildMessages;
             App.Updates.Changed -= RefreshUpdate;
             App.LicenceChanged -= RefreshLicence;
             App.Calls.PropertyChanged -= OnCallPropertyChanged;

@@ -396,14 +396,7 @@ public partial class SettingsPanel : UserControl
             ResultText.Text = "Your name cannot be empty - it is what the others see when you call.";
             return;
         }
-        App.Settings.DisplayName = newName;
-
-        App.Settings.CloseToTray = CloseToTrayBox.IsChecked == true;
-        bool previousUpdates = App.Settings.CheckForUpdates;
-        App.Settings.CheckForUpdates = CheckForUpdatesBox.IsChecked == true;
-        App.Settings.RingAudibly = RingBox.IsChecked == true;
-        bool previousReach = App.Settings.ReachableFromInternet;
-        App.Settings.ReachableFromInternet = ForwardBox.IsChecked == true;
+        // Checked before anything is changed, so a refusal leaves every setting as it was.
         string url = RendezvousUrlBox.Text.Trim();
         bool valid = Uri.TryCreate(url, UriKind.Absolute, out var parsed)
                      && (parsed.Scheme == "http" || parsed.Scheme == "https");
@@ -412,6 +405,14 @@ public partial class SettingsPanel : UserControl
             ResultText.Text = "That does not look like a web address - it should start with https://";
             return;
         }
+        App.Settings.DisplayName = newName;
+
+        App.Settings.CloseToTray = CloseToTrayBox.IsChecked == true;
+        bool previousUpdates = App.Settings.CheckForUpdates;
+        App.Settings.CheckForUpdates = CheckForUpdatesBox.IsChecked == true;
+        App.Settings.RingAudibly = RingBox.IsChecked == true;
+        bool previousReach = App.Settings.ReachableFromInternet;
+        App.Settings.ReachableFromInternet = ForwardBox.IsChecked == true;
         string previousUrl = App.Settings.RendezvousUrl;
         App.Settings.RendezvousUrl = url;
 

@@ -146,6 +146,7 @@ public sealed class CameraCapture : IDisposable
     public void Stop()
     {
         Thread? worker;
+        CancellationTokenSource? stopping;
 
         lock (_gate)
         {
@@ -156,16 +157,18 @@ public sealed class CameraCapture : IDisposable
 
             Running = false;
             _stopping?.Cancel();
+            stopping = _stopping;
             worker = _thread;
             _thread = null;
         }
 
         worker?.Join(TimeSpan.FromSeconds(3));
 
+        // Only the one this stopped: a capture started meanwhile keeps its own.
         lock (_gate)
         {
-            _stopping?.Dispose();
-            _stopping = null;
+            stopping?.Dispose();
+            if (_stopping == stopping) _stopping = null;
         }
     }
 

@@ -48,10 +48,11 @@ namespace VideoPhonePeer.Services
                 var token = _stopping.Token;
                 try
                 {
-                    if (!OpenDevices(out var why)) { Fail(why); return; }
+                    if (!OpenDevices(out var why)) { Close(); Fail(why); return; }
                 }
                 catch (Exception ex) when (ex is COMException or MmException or InvalidOperationException or ArgumentException)
                 {
+                    Close();   // whatever opened before it failed
                     Fail($"The echo canceller could not open the audio devices: {ex.Message}");
                     return;
                 }

@@ -22,7 +22,7 @@ public sealed class Ringback : IDisposable
 	public double Volume
 	{
 		get => _volume;
-		set { _volume = Math.Clamp(value, 0, 1); if (_provider is not null) _provider.Volume = (float)_volume; }
+		set { _volume = Math.Clamp(value, 0, 1); if (_provider is { } provider) provider.Volume = (float)_volume; }
 	}
 
 	public void Start()
@@ -41,6 +41,7 @@ public sealed class Ringback : IDisposable
 			catch (Exception e) when (e is MmException or InvalidOperationException or ArgumentException)
 			{
 				Warn("Could not play the ringing tone: " + e.Message);
+				_device?.Dispose();
 				Clear();
 			}
 		}
@@ -58,11 +59,11 @@ public sealed class Ringback : IDisposable
 			try
 			{
 				_device.Stop();
-				_device.Dispose();
 			}
 			catch (Exception e) when (e is MmException or InvalidOperationException)
 			{
 			}
+			_device.Dispose();
 			Clear();
 		}
 	}

@@ -22,14 +22,14 @@ public sealed class Ringer : IDisposable
     public double Volume
     {
         get => _volume;
-        set { _volume = Math.Clamp(value, 0, 1); if (_provider is not null) _provider.Volume = (float)_volume; }
+        set { _volume = Math.Clamp(value, 0, 1); if (_provider is { } provider) provider.Volume = (float)_volume; }
     }
 
     /// <summary>Which sound. A change applies at once to a ring that is sounding.</summary>
     public RingTone Tone
     {
         get => _tone;
-        set { _tone = value; if (_provider is not null) _provider.Tone = value; }
+        set { _tone = value; if (_provider is { } provider) provider.Tone = value; }
     }
 
     public void Start()

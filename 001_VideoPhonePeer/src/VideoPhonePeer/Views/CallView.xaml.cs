@@ -423,8 +423,8 @@ public partial class CallView : UserControl
         var messages = App.Messages.StopRecording(missed, _calls.MissedGroupId);
         if (messages.Count == 0)
         {
-            MessageHint.Text = "That was too short to send.";
             Paint();
+            MessageHint.Text = "That was too short to send.";
             return;
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using VideoPhonePeer.Models;
@@ -30,7 +31,10 @@ public partial class WelcomePanel : UserControl
         JoinAddressBox.Text = "";
 
         FillWho();
-        App.Peers.Peers.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(FillWho);
+        // Only while it is shown: a closed panel is not kept alive by the list it was filled from.
+        NotifyCollectionChangedEventHandler refill = (_, _) => Dispatcher.BeginInvoke(FillWho);
+        Loaded += (_, _) => App.Peers.Peers.CollectionChanged += refill;
+        Unloaded += (_, _) => App.Peers.Peers.CollectionChanged -= refill;
     }
 
     private void FillWho()

@@ -698,7 +698,8 @@ public sealed class CallService : INotifyPropertyChanged, IDisposable
     {
         var participants = offer.Participants.Distinct(StringComparer.Ordinal).ToList();
         if (participants.Count < 2 || participants.Count != offer.Participants.Count || participants.Count > MaxParticipants + 1 ||
-            !participants.Contains(_identity.PeerId) || !participants.Contains(from)) return;
+            !participants.Contains(_identity.PeerId) || !participants.Contains(from) ||
+            _groups.FindById(offer.GroupId)?.IsApproved(from) != true) return;
 
         _pending = offer;
         _callId = offer.CallId;

@@ -62,7 +62,7 @@ public static class ImageUtil
             encoder.Save(stream);
             return Convert.ToBase64String(stream.ToArray());
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or UriFormatException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException)
         {
             Log.Warn($"Could not read that image: {ex.Message}");
             return null;

@@ -949,10 +949,11 @@ public sealed class CallService : INotifyPropertyChanged, IDisposable
     {
         var ids = offer.Participants.Distinct(StringComparer.Ordinal).ToList();
         if (ids.Count < 2 || ids.Count != offer.Participants.Count || ids.Count > 6
-            || !ids.Contains(_identity.PeerId) || !ids.Contains(from))
+            || !ids.Contains(_identity.PeerId) || !ids.Contains(from)
+            || _groups.FindById(offer.GroupId)?.IsApproved(from) != true)
         {
             // A call that does not say who it is between does not get to say who that is, much less
-            // pull anyone else into it.
+            // pull anyone else into it. Nor does one from somebody the group it names has not let in.
             return;
         }
 
