@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using VideoPhonePeer.Models;
 using VideoPhonePeer.Services;
 
@@ -69,5 +70,23 @@ public class MessageTests
         await Family.Meet(cat, ben);
         await Node.Eventually(cat, () => cat.Messages.Received.Any(m => m.Text == "Feed the cat"), "Cat gets it from Ben");
         await Node.Eventually(ben, () => ben.Messages.Carrying.Count == 0, "Ben has handed it over");
+    }
+
+    sealed class ProtectorNotThereYet : IKeyProtector
+    {
+        public byte[] Protect(byte[] secret) => secret;
+        public byte[] Unprotect(byte[] sealedBytes) => throw new CryptographicException("The key protector is not there yet.");
+    }
+
+    [Fact]
+    public void A_sealing_key_that_cannot_be_read_for_now_is_moved_aside_not_written_over()
+    {
+        var paths = new AppPaths(Directory.CreateTempSubdirectory("vpp-").FullName);
+        SealingKeyStore.LoadOrCreate(paths, new ProtectorNotThereYet()).Dispose();
+        var old = File.ReadAllBytes(paths.SealingFile);
+
+        SealingKeyStore.LoadOrCreate(paths, new ProtectorNotThereYet()).Dispose();
+        Assert.Contains(Directory.GetFiles(paths.DataFolder, "sealing.key.broken-*"), f => File.ReadAllBytes(f).SequenceEqual(old));
+        Directory.Delete(paths.DataFolder, recursive: true);
     }
 }

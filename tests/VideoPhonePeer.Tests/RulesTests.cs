@@ -92,6 +92,7 @@ public class RulesTests
         group.AddGrant(Grant(group, owner, owner, MemberRole.Owner));
         group.AddGrant(Grant(group, owner, member, MemberRole.Member));
         Assert.True(group.IsApproved(member.PeerId));
+        Assert.Equal(member.PublicKeyText, group.Find(member.PeerId)!.Clone().PublicKey);
 
         var forged = Grant(group, owner, stranger, MemberRole.Member);
         forged.Role = MemberRole.Admin;

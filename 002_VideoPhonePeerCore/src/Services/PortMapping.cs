@@ -46,6 +46,7 @@ internal sealed class PortMapping
 
     // The UPnP error a router answers with when it only takes forwards that never lapse.
     private const string OnlyPermanentLeases = "725";
+    private const string NoSuchEntry = "714";
 
     // Renewed every twenty minutes while running: a third of the lease.
     private static readonly TimeSpan RenewAfter = TimeSpan.FromMinutes(20);
@@ -177,7 +178,7 @@ internal sealed class PortMapping
             "<NewProtocol>TCP</NewProtocol>";
 
         var found = await CallAsync(gateway.ControlUrl, gateway.ServiceType, "GetSpecificPortMappingEntry", key, token).ConfigureAwait(false);
-        if (found.Element is null) return true;                         // Nothing is forwarded: the goal.
+        if (found.Element is null) return found.ErrorCode == NoSuchEntry;   // Nothing is forwarded: the goal. No answer says nothing.
         if (Value(found.Element, "NewPortMappingDescription") != Description) return true;
 
         var deleted = await CallAsync(gateway.ControlUrl, gateway.ServiceType, "DeletePortMapping", key, token).ConfigureAwait(false);

@@ -43,7 +43,7 @@ public sealed class GroupMember : INotifyPropertyChanged
 
     public GroupMember Clone() => new()
     {
-        PeerId = PeerId, DisplayName = DisplayName, Role = Role,
+        PeerId = PeerId, PublicKey = PublicKey, DisplayName = DisplayName, Role = Role,
         Status = Status, RequestedUtc = RequestedUtc, UpdatedUtc = UpdatedUtc, DecidedByName = DecidedByName,
         SealingKey = SealingKey
     };

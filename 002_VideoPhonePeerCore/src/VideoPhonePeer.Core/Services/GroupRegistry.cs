@@ -101,6 +101,8 @@ public sealed class GroupRegistry
         catch (Exception ex)
         {
             Log.Warn($"Could not read the group list: {ex.Message}");
+            // Kept aside, since the next save writes over it with what was read.
+            try { File.Copy(_paths.GroupFile, _paths.GroupFile + $".broken-{DateTime.Now:yyyyMMddHHmmss}"); } catch (IOException) { }
         }
     }
 

@@ -72,7 +72,8 @@ public sealed class Identity
             catch (Exception ex)
             {
                 Log.Warn($"Could not read the signing key ({ex.Message}); generating a new identity.");
-                TryArchive(paths);
+                // Not archived, it is not written over either: this run goes on with a key of its own.
+                if (!TryArchive(paths.IdentityFile)) return new Identity(ECDsa.Create(ECCurve.NamedCurves.nistP256));
             }
         }
 
@@ -95,12 +96,13 @@ public sealed class Identity
         }
     }
 
-    private static void TryArchive(AppPaths paths)
+    internal static bool TryArchive(string file)
     {
         try
         {
-            File.Move(paths.IdentityFile, paths.IdentityFile + $".broken-{DateTime.Now:yyyyMMddHHmmss}");
+            File.Move(file, file + $".broken-{DateTime.Now:yyyyMMddHHmmss}");
+            return true;
         }
-        catch (IOException) { }
+        catch (IOException) { return false; }
     }
 }

@@ -49,6 +49,7 @@ public sealed class PeerService : IDisposable
 
     private CancellationTokenSource? _stopping;
     private TcpListener? _listener;
+    private UdpClient? _beacon;
     private PortMapping? _mapping;
     private RendezvousClient? _rendezvous;
     private readonly HashSet<string> _approvedIn;
@@ -123,7 +124,7 @@ public sealed class PeerService : IDisposable
         {
             try
             {
-                var beacon = new UdpClient();
+                var beacon = _beacon = new UdpClient();
                 beacon.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 beacon.Client.Bind(new IPEndPoint(IPAddress.Any, 47830));
                 beacon.EnableBroadcast = true;
@@ -177,6 +178,8 @@ public sealed class PeerService : IDisposable
 
         try { _listener?.Stop(); } catch (SocketException) { }
         _listener = null;
+        _beacon?.Dispose();
+        _beacon = null;
         _rendezvous?.Dispose();
         _rendezvous = null;
 
@@ -294,8 +297,9 @@ public sealed class PeerService : IDisposable
             }
             var hello = SignedEnvelope.Wrap(new PeerRequest { Op = "hello", GroupId = groupId, From = Describe() },
                 _identity, AppPaths.Json);
-            await channel.WriteAsync(hello).ConfigureAwait(false);
-            await channel.ReadAsync<PeerResponse>().ConfigureAwait(false);   // so they learn my address too
+            using var deadline = new CancellationTokenSource(HandshakeDeadline);   // one that never answers is not proven
+            await channel.WriteAsync(hello, deadline.Token).ConfigureAwait(false);
+            await channel.ReadAsync<PeerResponse>(deadline.Token).ConfigureAwait(false);   // so they learn my address too
             await _main.InvokeAsync(() => Upsert(them, host, manual: false));
         }
         catch (Exception) { }   // No answer there, so it was not somebody.

@@ -329,13 +329,14 @@ public sealed class Postbox : IDisposable
         Expire();
 
         // Deliver first, so a message does not sit being carried for somebody already standing there.
+        // Back on the main thread after each, where the lists are changed.
         foreach (Message message in Outgoing.Concat(Carrying).ToList())
             if (_peers.Peers.Any(p => p.PeerId == message.ToPeerId))
-                await DeliverAsync(message).ConfigureAwait(false);
+                await DeliverAsync(message).ConfigureAwait(true);
 
         // Then pass on anything else, to people who might meet someone we cannot.
         foreach (Message message in Outgoing.ToList())
-            await SpreadAsync(message).ConfigureAwait(false);
+            await SpreadAsync(message).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -357,7 +358,7 @@ public sealed class Postbox : IDisposable
 
             bool sent = await _peers.SendMessageAsync(carrier, WireCopy(message, payload)).ConfigureAwait(false);
 
-            await _main.InvokeAsync(() => { message.HandedTo.Add(carrier.PeerId); Save(); });
+            if (sent) await _main.InvokeAsync(() => { message.HandedTo.Add(carrier.PeerId); Save(); });
 
             if (sent) Log.Info($"{carrier.Name} is carrying your message for {message.ToName}.");
         }
@@ -548,6 +549,7 @@ public sealed class Postbox : IDisposable
         _player.Finished += () => _main.Post(() => Changed?.Invoke());
         if (!_player.Start())
         {
+            _player.Dispose();
             _player = null;
             return false;
         }

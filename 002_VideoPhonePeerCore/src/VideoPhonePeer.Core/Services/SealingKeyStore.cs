@@ -34,8 +34,10 @@ public sealed class SealingKeyStore : IDisposable
             }
             catch (Exception ex)
             {
-                // Replacing the key changes who can be written to.
+                // Replacing the key changes who can be written to, so the old one is moved aside, never
+                // written over: where it cannot be, the new one is not kept.
                 Log.Warn($"Could not read the sealing key ({ex.Message}); making a new one. Messages already sealed to the old one cannot be opened.");
+                if (!Identity.TryArchive(paths.SealingFile)) return new SealingKeyStore(SealedBox.CreateKey());
             }
         }
 
