@@ -102,7 +102,7 @@ public sealed class GroupRegistry
         {
             Log.Warn($"Could not read the group list: {ex.Message}");
             // Kept aside, since the next save writes over it with what was read.
-            try { File.Copy(_paths.GroupFile, _paths.GroupFile + $".broken-{DateTime.Now:yyyyMMddHHmmss}"); } catch (IOException) { }
+            Identity.TryArchive(_paths.GroupFile);
         }
     }
 
