@@ -180,7 +180,7 @@ public sealed class CameraCapture : IDisposable
             return;
         }
 
-        var reader = (MediaFoundation.IMFSourceReader?)null;
+        MediaFoundation.IMFSourceReader? reader = null;
 
         try
         {
@@ -384,8 +384,8 @@ public sealed class CameraCapture : IDisposable
                 var fitsCurrent = bestWidth <= wantWidth && bestHeight <= wantHeight;
                 var fastCurrent = bestRate >= VideoEncoder.TargetFps;
 
-                var closer = (long)width * height;
-                var closerBest = (long)bestWidth * bestHeight;
+                var area = (long)width * height;
+                var bestArea = (long)bestWidth * bestHeight;
 
                 // A size that fits always beats one that does not; between two that both
                 // fit, a fast one always beats a slow one; between two of equal speed the
@@ -394,8 +394,8 @@ public sealed class CameraCapture : IDisposable
                     best < 0
                     || (fits && !fitsCurrent)
                     || (fits && fitsCurrent && fast && !fastCurrent)
-                    || (fits && fitsCurrent && fast == fastCurrent && (closer > closerBest || (closer == closerBest && rate > bestRate)))
-                    || (!fits && !fitsCurrent && closer < closerBest);
+                    || (fits && fitsCurrent && fast == fastCurrent && (area > bestArea || (area == bestArea && rate > bestRate)))
+                    || (!fits && !fitsCurrent && area < bestArea);
 
                 if (better)
                 {

@@ -85,8 +85,7 @@ public sealed class GroupFinder
 
             foreach (var group in owned)
             {
-                var derived = await Task.Run(() => GroupLookup.Derive(group.Code));
-                var (lookup, key) = derived;
+                var (lookup, key) = await Task.Run(() => GroupLookup.Derive(group.Code));
                 var request = new GroupPlaceRequest
                 {
                     InstallKey = _identity.PublicKeyText, GroupId = group.GroupId,
@@ -96,7 +95,7 @@ public sealed class GroupFinder
                 };
                 request.Signature = Convert.ToBase64String(_identity.Sign(request.SignedBytes()));
 
-                if (await PostAsync<GroupPlaceRequest, GroupFinderReply>("/place", request)
+                if (await PostAsync<GroupPlaceRequest, GroupFinderReply>(GroupLookup.PlacePath, request)
                     is { Ok: false } refused)
                     Log.Warn($"Could not say where {group.Name} is: {refused.Message}");
             }
@@ -119,7 +118,7 @@ public sealed class GroupFinder
 
         var (lookup, sealKey) = await Task.Run(() => GroupLookup.Derive(code.Trim()));
         var reply = await PostAsync<GroupFindRequest, GroupFindReply>(
-            "/find", new GroupFindRequest { Lookup = lookup });
+            GroupLookup.FindPath, new GroupFindRequest { Lookup = lookup });
         if (reply == null)
             return new GroupFindReply
             {

@@ -53,8 +53,8 @@ public partial class CallPickerPanel : UserControl
         HeadingText.Text = adding ? "Who to add" : "Who to call";
         CallButton.Content = adding ? "Add" : "Call";
         HintText.Text = adding
-            ? $"Everybody ticked is rung into this call. It holds up to {4} people, you included."
-            : $"Everybody ticked is rung at once. A call holds up to {4} people, you included, and anyone on it can add more.";
+            ? $"Everybody ticked is rung into this call. It holds up to {CallProtocol.MaxParticipants} people, you included."
+            : $"Everybody ticked is rung at once. A call holds up to {CallProtocol.MaxParticipants} people, you included, and anyone on it can add more.";
         Refresh();
     }
 
@@ -77,14 +77,13 @@ public partial class CallPickerPanel : UserControl
     private void Refresh()
     {
         int ticked = _choices.Count(c => c.Ticked);
-        int room = _room;
         CallButton.IsEnabled = ticked > 0;
         CountText.Text = _choices.All(c => !c.Available) ? "Nobody is online right now."
-            : ticked >= room ? "That fills the call."
+            : ticked >= _room ? "That fills the call."
             : ticked == 0 ? "Tick somebody." : "";
         foreach (Choice c in _choices)
         {
-            c.Enabled = c.Available && (c.Ticked || ticked < room);
+            c.Enabled = c.Available && (c.Ticked || ticked < _room);
         }
         PeopleList.Items.Refresh();
     }

@@ -60,8 +60,7 @@ namespace VideoPhonePeer.Views
         private void Refresh()
         {
             var ticked = _choices.Count(c => c.Ticked);
-            var room = _room;
-            var full = ticked >= room;
+            var full = ticked >= _room;
             CallButton.IsEnabled = ticked > 0;
             CountText.Text = full ? "That fills the call." : ticked == 0 ? "Tick somebody." : "";
             foreach (Choice c in PeopleList.Items.Cast<Choice>()) c.Enabled = c.Ticked || !full;

@@ -133,7 +133,7 @@ public partial class CallView : UserControl
 
     private void OnCallChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == "Volume") FollowVolume();
+        if (e.PropertyName == nameof(CallService.Volume)) FollowVolume();
         Paint();
     }
 
@@ -365,7 +365,7 @@ public partial class CallView : UserControl
                 ? "Recording a message"
                 : "Recording a message for " + NamesOf(missed);
 
-            var left = 60 - App.Messages.RecordedSeconds;
+            var left = Postbox.MaxSeconds - App.Messages.RecordedSeconds;
             MessageHint.Text = left > 10
                 ? "Say what you rang about, then press Send."
                 : $"{left:0} seconds left - it stops on its own at a minute.";
@@ -374,7 +374,7 @@ public partial class CallView : UserControl
             DiscardButton.Visibility = Visibility.Visible;
             NoThanksButton.Visibility = Visibility.Collapsed;
 
-            if (App.Messages.RecordedSeconds >= 60) Send();
+            if (App.Messages.RecordedSeconds >= Postbox.MaxSeconds) Send();
             return;
         }
 

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using VideoPhonePeer.Services;
 
 namespace VideoPhonePeer.Views;
 
@@ -27,7 +28,7 @@ public partial class CodeEntry : UserControl
 	/// <summary>The words, lower-cased and hyphenated.</summary>
 	public string Code => string.Join("-", Words);
 
-	public bool IsComplete => Words.Length == 5;
+	public bool IsComplete => Words.Length == InviteCode.DefaultWords;
 
 	public void FocusFirstEmpty()
 	{

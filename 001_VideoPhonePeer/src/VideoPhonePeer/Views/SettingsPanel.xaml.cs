@@ -442,7 +442,7 @@ public partial class SettingsPanel : UserControl
         if (!string.Equals(oldName, newName, StringComparison.Ordinal))
         {
             App.Groups.PublishCards(App.Sealing.PublicKeyText);
-            foreach (var group in System.Linq.Enumerable.ToList(App.Groups.Groups))
+            foreach (var group in App.Groups.Groups.ToList())
                 App.Peers.AnnounceToGroup(group);
         }
 

@@ -94,7 +94,7 @@ public partial class WelcomePanel : UserControl
             return;
         }
 
-        var group = App.Groups.Create(name, InviteCode.Generate(5), App.Settings.DisplayName);
+        var group = App.Groups.Create(name, InviteCode.Generate(), App.Settings.DisplayName);
 
         App.Peers.Restart();
         _ = App.Finder.PlaceAsync();
