@@ -22,7 +22,7 @@ public sealed class CallSignal
     public List<string> Gone { get; set; } = new();
 
     public DateTimeOffset SentUtc { get; set; } = DateTimeOffset.UtcNow;
-    public string Protocol { get; set; } = "bpcall-2";
+    public string Protocol { get; set; } = CallProtocol.Version;
 
     [JsonIgnore]
     public bool IsFresh => DateTimeOffset.UtcNow - SentUtc < CallProtocol.SignalWindow
@@ -34,7 +34,7 @@ public sealed class CallSignal
     public byte[] SignedBytes()
     {
         var sb = new System.Text.StringBuilder();
-        sb.Append("videophonepeer-call-signal-v1").Append('\n');
+        sb.Append(CallProtocol.SignalPreamble).Append('\n');
         sb.Append("call=").Append(CallId).Append('\n');
         sb.Append("kind=").Append(Kind).Append('\n');
         sb.Append("from=").Append(FromKey).Append('\n');

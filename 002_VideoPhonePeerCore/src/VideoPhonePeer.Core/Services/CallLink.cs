@@ -309,7 +309,7 @@ internal sealed class CallLink : IDisposable
         };
         if (controlling)
         {
-            mine.Signature = Convert.ToBase64String(_identity.Sign(Handshake.ClientPart(mine, Call)));
+            mine.Signature = Convert.ToBase64String(_identity.Sign(Handshake.ClientPart(mine, CallProtocol.HandshakePreamble)));
         }
 
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -368,7 +368,7 @@ internal sealed class CallLink : IDisposable
 
             client = controlling ? mine : theirs;
             server = controlling ? theirs : mine;
-            var signed = controlling ? Handshake.Transcript(client, server, Call) : Handshake.ClientPart(theirs, Call);
+            var signed = controlling ? Handshake.Transcript(client, server, CallProtocol.HandshakePreamble) : Handshake.ClientPart(theirs, CallProtocol.HandshakePreamble);
 
             if (!Identity.Verify(theirs.Key, signed, theirs.Signature))
             {
@@ -396,7 +396,7 @@ internal sealed class CallLink : IDisposable
 
         if (!controlling)
         {
-            mine.Signature = Convert.ToBase64String(_identity.Sign(Handshake.Transcript(theirs, mine, Call)));
+            mine.Signature = Convert.ToBase64String(_identity.Sign(Handshake.Transcript(theirs, mine, CallProtocol.HandshakePreamble)));
             for (var i = 0; i < 5; i++)
             {
                 await SendHandshakeAsync(mine, deadline.Token).ConfigureAwait(false);
@@ -411,11 +411,6 @@ internal sealed class CallLink : IDisposable
         _sealing = new AesGcm(controlling ? send : receive, TagBytes);
         _opening = new AesGcm(controlling ? receive : send, TagBytes);
     }
-
-    /// <summary>
-    /// Names this protocol inside every proof, so a proof made for another protocol cannot be passed off as one made for a call.
-    /// </summary>
-    private const string Call = "videophonepeer-call-v1";
 
     private async Task SendHandshakeAsync(Handshake handshake, CancellationToken token)
     {
@@ -452,7 +447,7 @@ internal sealed class CallLink : IDisposable
         }
     }
 
-    internal static (byte[] send, byte[] receive) Keys(ECDiffieHellman mine, string theirEphemeral, Handshake client, Handshake server, string preamble = Call)
+    internal static (byte[] send, byte[] receive) Keys(ECDiffieHellman mine, string theirEphemeral, Handshake client, Handshake server, string preamble = CallProtocol.HandshakePreamble)
     {
         using var theirs = ECDiffieHellman.Create();
         try

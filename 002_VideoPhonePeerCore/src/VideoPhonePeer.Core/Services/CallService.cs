@@ -290,7 +290,7 @@ public sealed class CallService : INotifyPropertyChanged, IDisposable
             ToPeerId = from,
             GroupId = knock.GroupId,
             FromName = _settings.Current.DisplayName,
-            Reason = "is adding you to their call"
+            Reason = CallProtocol.JoiningReason
         })).ConfigureAwait(true);
         await AddAsync(new[] { PeerFor(from, name) }).ConfigureAwait(true);
     }
@@ -667,7 +667,7 @@ public sealed class CallService : INotifyPropertyChanged, IDisposable
                     return;
                 }
                 if (!Busy || !IsFromThisCall(signal)) return;
-                if (signal.Reason == "is adding you to their call")
+                if (signal.Reason == CallProtocol.JoiningReason)
                 {
                     _joinFrom = from;
                     _joinUntil = DateTime.UtcNow + CallProtocol.JoiningWindow;

@@ -66,7 +66,7 @@ public sealed class GroupRegistry
     public string ActiveName => Active?.Name ?? "No group";
 
     /// <summary>IDs of every group this phone belongs to.</summary>
-    public IEnumerable<string> MyGroupIds => Groups.Select(b => b.GroupId);
+    public IEnumerable<string> MyGroupIds => Groups.Select(g => g.GroupId);
 
     public GroupMember? Me => Active?.Find(MyPeerId);
     public bool IAmApproved => Me?.IsApproved ?? false;
@@ -96,7 +96,7 @@ public sealed class GroupRegistry
                 group.Rebuild();
                 Groups.Add(group);
             }
-            _activeGroupId = Groups.Any(b => b.GroupId == loaded.ActiveGroupId) ? loaded.ActiveGroupId : "";
+            _activeGroupId = Groups.Any(g => g.GroupId == loaded.ActiveGroupId) ? loaded.ActiveGroupId : "";
         }
         catch (Exception ex)
         {
@@ -138,7 +138,7 @@ public sealed class GroupRegistry
     // ---- Finding -----------------------------------------------------------
 
     public GroupProfile? FindById(string groupId) =>
-        Groups.FirstOrDefault(b => string.Equals(b.GroupId, groupId, StringComparison.Ordinal));
+        Groups.FirstOrDefault(g => string.Equals(g.GroupId, groupId, StringComparison.Ordinal));
 
     /// <summary>
     /// The group an incoming message is about.
@@ -158,7 +158,7 @@ public sealed class GroupRegistry
 
         // No group with that ID: fall back to the one whose code matches.
         if (!string.IsNullOrEmpty(code))
-            return Groups.FirstOrDefault(b => string.Equals(b.Code, code, StringComparison.Ordinal));
+            return Groups.FirstOrDefault(g => string.Equals(g.Code, code, StringComparison.Ordinal));
 
         return null;
     }
@@ -169,11 +169,11 @@ public sealed class GroupRegistry
 
     /// <summary>True when the peer belongs to any group this phone is in.</summary>
     public bool SharesAnyGroup(string peerId) =>
-        Groups.Any(b => b.IsApproved(peerId));
+        Groups.Any(g => g.IsApproved(peerId));
 
     /// <summary>Every one of this phone's groups the peer belongs to.</summary>
     public IEnumerable<GroupProfile> GroupsWith(string peerId) =>
-        Groups.Where(b => b.IsApproved(peerId));
+        Groups.Where(g => g.IsApproved(peerId));
 
     // ---- Changing it -------------------------------------------------------
 

@@ -126,7 +126,7 @@ public sealed class PeerService : IDisposable
             {
                 var beacon = _beacon = new UdpClient();
                 beacon.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                beacon.Client.Bind(new IPEndPoint(IPAddress.Any, 47830));
+                beacon.Client.Bind(new IPEndPoint(IPAddress.Any, AppSettings.DiscoveryPort));
                 beacon.EnableBroadcast = true;
                 _ = BeaconLoopAsync(beacon, token);
                 _ = ListenForBeaconsAsync(beacon, token);
@@ -206,7 +206,7 @@ public sealed class PeerService : IDisposable
         PeerId = _identity.PeerId,
         Name = _settings.Current.DisplayName,
         Port = _settings.Current.CallPort,
-        Protocol = "vpp-1",
+        Protocol = Protocol.Version,
         // What this device holds and whom besides me it reaches - so someone
         // finding it by search learns what it is, not just that it answers.
         GroupIds = _groups.Groups.Select(g => g.GroupId).ToList(),
@@ -222,7 +222,7 @@ public sealed class PeerService : IDisposable
             {
                 var bytes = JsonSerializer.SerializeToUtf8Bytes(Describe(), AppPaths.Json);
                 await beacon.SendAsync(bytes, bytes.Length,
-                    new IPEndPoint(IPAddress.Broadcast, 47830)).ConfigureAwait(false);
+                    new IPEndPoint(IPAddress.Broadcast, AppSettings.DiscoveryPort)).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
             {
@@ -295,7 +295,7 @@ public sealed class PeerService : IDisposable
                 Log.Warn($"Something at {host} claimed to be {them.Name} and could not prove it.");
                 return;
             }
-            var hello = SignedEnvelope.Wrap(new PeerRequest { Op = "hello", GroupId = groupId, From = Describe() },
+            var hello = SignedEnvelope.Wrap(new PeerRequest { Op = Protocol.OpHello, GroupId = groupId, From = Describe() },
                 _identity, AppPaths.Json);
             using var deadline = new CancellationTokenSource(HandshakeDeadline);   // one that never answers is not proven
             await channel.WriteAsync(hello, deadline.Token).ConfigureAwait(false);
@@ -377,7 +377,7 @@ public sealed class PeerService : IDisposable
 
         try
         {
-            var answer = await SendAsync(host, port, new PeerRequest { Op = "hello" }).ConfigureAwait(false);
+            var answer = await SendAsync(host, port, new PeerRequest { Op = Protocol.OpHello }).ConfigureAwait(false);
             if (!answer.Ok) return answer.Message.Length > 0 ? answer.Message : "No answer.";
 
             _main.Invoke(() => RememberAddress(answer.From, host, port));
@@ -614,23 +614,23 @@ public sealed class PeerService : IDisposable
 
         // Somebody already in the group is not guessing a code, so the check
         // below has nothing to limit. Everyone else pays for every wrong code.
-        var amMember = request.GroupId.Length > 0
+        var isMember = request.GroupId.Length > 0
             && _main.Invoke(() => _groups.IsApprovedPeer(request.GroupId, request.From.PeerId));
-        if (!amMember && _throttle.IsBlocked(host))
+        if (!isMember && _throttle.IsBlocked(host))
             return new PeerResponse
             {
                 Ok = false, From = Describe(),
                 Message = "Too many wrong invite codes from your address. Try again in a few minutes.",
             };
 
-        if (request.Op == "hello") return HandleHello(request, who);
+        if (request.Op == Protocol.OpHello) return HandleHello(request, who);
 
         var group = _main.Invoke(() => _groups.Resolve(request.GroupId, request.InviteCode, request.From.PeerId));
 
         if (group is null && request.InviteCode.Length > 0)
             _throttle.RecordFailure(host);
 
-        if (request.Op == "join")
+        if (request.Op == Protocol.OpJoin)
             return HandleJoin(request, group, who);
 
         if (group is null)
@@ -659,7 +659,7 @@ public sealed class PeerService : IDisposable
 
         var reply = new PeerResponse { Ok = true, From = Describe() };
 
-        if (request.Op == "call" && request.Signal is { } signal)
+        if (request.Op == CallProtocol.OpSignal && request.Signal is { } signal)
         {
             // Sound against its own key before anything is shown, so that
             // "X is calling you" stays honest.
@@ -675,7 +675,7 @@ public sealed class PeerService : IDisposable
             }
         }
 
-        if (request.Op == "voicemail" && request.Postbox is { } message)
+        if (request.Op == Protocol.OpMessage && request.Postbox is { } message)
         {
             var sender = request.From.PeerId;
             var senderName = request.From.Name;
@@ -789,7 +789,7 @@ public sealed class PeerService : IDisposable
     public async Task<PeerResponse> SendAsync(string host, int port, PeerRequest request,
                                               string expectPeerId = "", CancellationToken token = default)
     {
-        if (request.Op != "join" && request.GroupId.Length == 0)
+        if (request.Op != Protocol.OpJoin && request.GroupId.Length == 0)
             request.GroupId = _groups.ActiveGroupId;
         request.From = Describe();
 
@@ -861,7 +861,7 @@ public sealed class PeerService : IDisposable
     {
         try
         {
-            var answer = await SendAsync(peer.Host, peer.Port, new PeerRequest { Op = "hello", GroupId = groupId },
+            var answer = await SendAsync(peer.Host, peer.Port, new PeerRequest { Op = Protocol.OpHello, GroupId = groupId },
                 peer.PeerId).ConfigureAwait(false);
             if (!answer.Ok) Log.Warn($"Could not tell {peer.Name}: {answer.Message}");
             return answer.Ok;
@@ -903,12 +903,12 @@ public sealed class PeerService : IDisposable
     {
         try
         {
-            var first = await SendAsync(host, port, new PeerRequest { Op = "join", InviteCode = inviteCode }).ConfigureAwait(false);
+            var first = await SendAsync(host, port, new PeerRequest { Op = Protocol.OpJoin, InviteCode = inviteCode }).ConfigureAwait(false);
             if (!first.Ok || first.Group is null) return first;
 
             var join = _groups.MakeJoinRequestFor(first.Group.GroupId, myName);
             var joined = await SendAsync(host, port,
-                new PeerRequest { Op = "join", InviteCode = inviteCode, Join = join }).ConfigureAwait(false);
+                new PeerRequest { Op = Protocol.OpJoin, InviteCode = inviteCode, Join = join }).ConfigureAwait(false);
 
             if (joined.Ok && joined.From.PeerId.Length > 0)
                 await _main.InvokeAsync(() =>
@@ -933,7 +933,7 @@ public sealed class PeerService : IDisposable
             // out the peer id let that address keep someone's message by
             // accepting it and writing down somebody else's name.
             var response = await SendAsync(peer.Host, peer.Port,
-                new PeerRequest { Op = "voicemail", GroupId = message.GroupId, Postbox = message },
+                new PeerRequest { Op = Protocol.OpMessage, GroupId = message.GroupId, Postbox = message },
                 peer.PeerId).ConfigureAwait(false);
             if (!response.Ok) Log.Warn($"{peer.Name} did not keep the message: {response.Message}");
             return response.Ok;
@@ -953,7 +953,7 @@ public sealed class PeerService : IDisposable
             try
             {
                 var response = await SendAsync(peer.Host, peer.Port,
-                    new PeerRequest { Op = "call", GroupId = signal.GroupId, Signal = signal },
+                    new PeerRequest { Op = CallProtocol.OpSignal, GroupId = signal.GroupId, Signal = signal },
                     peer.PeerId).ConfigureAwait(false);
                 if (response.Ok) return true;
             }

@@ -281,9 +281,9 @@ internal sealed class PortMapping
                 return (null, code ?? "");
             }
 
-            var response_body = XDocument.Parse(body).Descendants()
+            var answer = XDocument.Parse(body).Descendants()
                 .FirstOrDefault(e => e.Name.LocalName == $"{action}Response");
-            return (response_body, "");
+            return (answer, "");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or XmlException or InvalidOperationException)
         {

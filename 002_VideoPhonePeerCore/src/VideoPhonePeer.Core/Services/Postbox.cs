@@ -216,7 +216,7 @@ public sealed class Postbox : IDisposable
     {
         text = text.Trim();
         if (text.Length == 0) return 0;
-        if (text.Length > 2000) text = text[..2000];
+        if (text.Length > Message.MaxTextLength) text = text[..Message.MaxTextLength];
 
         GroupProfile? group = _groups.FindById(groupId);
         if (group is null) return 0;

@@ -65,7 +65,7 @@ internal sealed class RendezvousClient : IDisposable
         try
         {
             var body = new RelayRequest { Signal = signal };
-            using var response = await _http.PostAsJsonAsync($"{_baseUrl}/signal", body, AppPaths.Json, token).ConfigureAwait(false);
+            using var response = await _http.PostAsJsonAsync($"{_baseUrl}{RendezvousProtocol.SignalPath}", body, AppPaths.Json, token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return false;
             var reply = await response.Content.ReadFromJsonAsync<RelayReply>(AppPaths.Json, token).ConfigureAwait(false);
             return reply is { Ok: true };
@@ -92,7 +92,7 @@ internal sealed class RendezvousClient : IDisposable
 
                 // A refused announce (throttled, say) is not worth reporting - the
                 // next one will be along shortly.
-                using var response = await _http.PostAsJsonAsync($"{_baseUrl}/announce", request, AppPaths.Json, token).ConfigureAwait(false);
+                using var response = await _http.PostAsJsonAsync($"{_baseUrl}{RendezvousProtocol.AnnouncePath}", request, AppPaths.Json, token).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
             {
@@ -115,10 +115,10 @@ internal sealed class RendezvousClient : IDisposable
             {
                 // The signed proof names this peer and the moment it was sent.
                 var sent = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
-                var proof = $"videophonepeer-poll-v1\npeer={_identity.PeerId}\nsent={sent}\n";
+                var proof = $"{RendezvousProtocol.PollPreamble}\npeer={_identity.PeerId}\nsent={sent}\n";
                 var signature = Convert.ToBase64String(_identity.Sign(Encoding.UTF8.GetBytes(proof)));
 
-                var query = $"{_baseUrl}/poll?peerId={Uri.EscapeDataString(_identity.PeerId)}&sent={Uri.EscapeDataString(sent)}&signature={Uri.EscapeDataString(signature)}";
+                var query = $"{_baseUrl}{RendezvousProtocol.PollPath}?peerId={Uri.EscapeDataString(_identity.PeerId)}&sent={Uri.EscapeDataString(sent)}&signature={Uri.EscapeDataString(signature)}";
                 using var response = await _http.GetAsync(query, token).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
